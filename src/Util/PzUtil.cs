@@ -1,4 +1,5 @@
 using GifClient.Gif.Encoder;
+using GifClient.ViewModels;
 using System;
 using System.Collections.Generic;
 using System.Drawing;

@@ -1,5 +1,5 @@
 using System.Windows;
-using GifClient.Models;
+using GifClient.Model;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.Formats.Gif;
 using SixLabors.ImageSharp.Formats.Webp;

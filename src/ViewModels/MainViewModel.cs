@@ -2,7 +2,6 @@ using GifClient.Util;
 using GifClient.Views;
 using MahApps.Metro.Controls.Dialogs;
 using Polly;
-using Prism.Commands;
 using Prism.Regions;
 using Reactive.Bindings;
 using Reactive.Bindings.Extensions;

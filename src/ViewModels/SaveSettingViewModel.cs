@@ -4,9 +4,7 @@ using System.IO;
 using System.Threading;
 using System.Windows;
 using GifClient.Util;
-using Prism.Commands;
 using Prism.Mvvm;
-using Prism.Services.Dialogs;
 using Reactive.Bindings;
 using Reactive.Bindings.Extensions;
 

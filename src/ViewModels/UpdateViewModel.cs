@@ -1,8 +1,6 @@
 using System;
 using System.Diagnostics;
-using Prism.Commands;
 using Prism.Mvvm;
-using Prism.Services.Dialogs;
 using Reactive.Bindings;
 using Reactive.Bindings.Extensions;
 

@@ -17,42 +17,12 @@ namespace GifClient.Views
 	/// <summary>
 	/// Video2GifView.xaml 的交互逻辑
 	/// </summary>
-	public class Video2GifView : UserControl, IComponentConnector
+	public partial class Video2GifView : UserControl
 	{
 		private object obj = new object();
 		private readonly Video2GifViewModel vm;
 		private double dpix;
 		private double dpiy;
-
-		internal Video2GifView root;
-
-		internal Grid grid_data;
-
-		internal Grid mgrid;
-
-		internal ScrollViewer ssc;
-
-		internal Border cbg;
-
-		internal ScaleTransform vboxct;
-
-		internal TranslateTransform vboxtt;
-
-		internal Grid vbox;
-
-		internal Grid vmedia;
-
-		internal System.Windows.Controls.Image vcont;
-
-		internal TextBlock pos;
-
-		internal RangeSlider rangeSlider1;
-
-		internal ImgRadioButton ttt;
-
-		internal Grid ring;
-
-		private bool _contentLoaded;
 
 		public Video2GifView()
 		{
@@ -149,92 +119,6 @@ namespace GifClient.Views
 				DpiY = 96.0 * presentationSource.CompositionTarget.TransformToDevice.M22;
 			}
 			return (DpiX, DpiY);
-		}
-
-		/// <summary>
-		/// InitializeComponent
-		/// </summary>
-		[DebuggerNonUserCode]
-		[GeneratedCode("PresentationBuildTasks", "5.0.17.0")]
-		public void InitializeComponent()
-		{
-			if (!_contentLoaded)
-			{
-				_contentLoaded = true;
-				Uri resourceLocator = new Uri("/GifAdvanced;V1.0.5.1;component/views/video2gifview.xaml", UriKind.Relative);
-				Application.LoadComponent((object)this, resourceLocator);
-			}
-		}
-
-		[DebuggerNonUserCode]
-		[GeneratedCode("PresentationBuildTasks", "5.0.17.0")]
-		internal Delegate _CreateDelegate(Type delegateType, string handler)
-		{
-			return Delegate.CreateDelegate(delegateType, this, handler);
-		}
-
-		[DebuggerNonUserCode]
-		[GeneratedCode("PresentationBuildTasks", "5.0.17.0")]
-		[EditorBrowsable(EditorBrowsableState.Never)]
-		void IComponentConnector.Connect(int connectionId, object target)
-		{
-			switch (connectionId)
-			{
-				case 1:
-					root = (Video2GifView)target;
-					root.Loaded += this.Loaded1;
-					break;
-				case 2:
-					((UIElement)(Grid)target).IsVisibleChanged += this.Grid_IsVisibleChanged;
-					break;
-				case 3:
-					this.grid_data = (Grid)target;
-					break;
-				case 4:
-					mgrid = (Grid)target;
-					mgrid.SizeChanged += this.GenerateView_SizeChanged;
-					break;
-				case 5:
-					ssc = (ScrollViewer)target;
-					ssc.ScrollChanged += this.ScrollViewer_ScrollChanged;
-					break;
-				case 6:
-					cbg = (Border)target;
-					break;
-				case 7:
-					vboxct = (ScaleTransform)target;
-					break;
-				case 8:
-					vboxtt = (TranslateTransform)target;
-					break;
-				case 9:
-					vbox = (Grid)target;
-					break;
-				case 10:
-					vmedia = (Grid)target;
-					break;
-				case 11:
-					vcont = (System.Windows.Controls.Image)target;
-					break;
-				case 12:
-					pos = (TextBlock)target;
-					break;
-				case 13:
-					rangeSlider1 = (RangeSlider)target;
-					break;
-				case 14:
-					ttt = (ImgRadioButton)target;
-					break;
-				case 15:
-					((ButtonBase)(Button)target).Click += this.Button_Click;
-					break;
-				case 16:
-					ring = (Grid)target;
-					break;
-				default:
-					_contentLoaded = true;
-					break;
-			}
 		}
 	}
 }

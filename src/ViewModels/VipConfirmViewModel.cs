@@ -11,7 +11,7 @@ namespace GifClient.ViewModels
         Payment
     }
 
-    public class LoginTipViewModel : ViewModelBase
+    public class VipConfirmViewModel : ViewModelBase
     {
         public  Action CloseAction { get; set; }
 

@@ -1,0 +1,13 @@
+namespace GifClient.Views
+{
+    /// <summary>
+    /// MsgView.xaml 的交互逻辑
+    /// </summary>
+    public partial class MsgView
+    {
+        public MsgView()
+        {
+            InitializeComponent();
+        }
+    }
+}
