@@ -1,6 +1,8 @@
 using GifClient.Model;
 using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Input;
+using System.Windows.Media;
 
 namespace GifClient.Controls
 {
@@ -56,7 +58,7 @@ namespace GifClient.Controls
             }
             layer.IsSelected = true;
             element.SetCurrentValue(SelectedLayerProperty, layer);
-            element.SetValue(StartProperty, e.GetPosition(element.Parent as IInputElement ?? element));
+            element.SetValue(StartProperty, e.GetPosition(Frame(element)));
             element.CaptureMouse();
             e.Handled = true;
         }
@@ -68,10 +70,22 @@ namespace GifClient.Controls
             {
                 return;
             }
-            var now = e.GetPosition(element.Parent as IInputElement ?? element);
+            var now = e.GetPosition(Frame(element));
             layer.X += now.X - start.X;
             layer.Y += now.Y - start.Y;
             element.SetValue(StartProperty, now);
+        }
+
+        /// <summary>
+        /// The ItemsControl that shows the layers: it stays put while a layer moves, in the canvas' units.
+        /// </summary>
+        private static IInputElement Frame(DependencyObject d)
+        {
+            while (d != null && d is not ItemsControl)
+            {
+                d = VisualTreeHelper.GetParent(d);
+            }
+            return d as IInputElement;
         }
 
         private static void Element_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)

@@ -291,6 +291,16 @@ namespace GifClient.Views
             CropService.InitArea(rect);
         }
 
+        private void DropArea_DragEnter(object sender, DragEventArgs e)
+        {
+            ViewModel.DragEnterCmd.Execute(e);
+        }
+
+        private async void DropArea_Drop(object sender, DragEventArgs e)
+        {
+            await ViewModel.DropUploadAsync(e);
+        }
+
         /// <summary>
         /// Both the stored rectangle and the service's area are cleared. This makes the next
         /// animation load fall back to the default central area.

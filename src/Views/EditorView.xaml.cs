@@ -110,11 +110,17 @@ namespace GifClient.Views
 
         private void CropControl_CropChanged(object sender, RoutedEventArgs e)
         {
+            vm.CropChangedCmd.Execute(e);
         }
 
         private void StackPanel_DragEnter(object sender, DragEventArgs e)
         {
             e.Effects = e.Data.GetDataPresent(DataFormats.FileDrop) ? DragDropEffects.Copy : DragDropEffects.None;
+        }
+
+        private async void StackPanel_Drop(object sender, DragEventArgs e)
+        {
+            await vm.DropUploadAsync(e);
         }
 
         private void ComboBox_PreviewTextInput(object sender, TextCompositionEventArgs e)
