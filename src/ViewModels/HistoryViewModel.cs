@@ -63,7 +63,7 @@ namespace GifClient.ViewModels
             {
                 // The database is opened per delete and disposed at once, so the file is not held
                 // open between actions.
-                using (var db = new LiteDatabase(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "GifAdvanced",
+                using (var db = new LiteDatabase(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "GifAdvanced",
                             "data.db")))
                 {
                     var col = db.GetCollection<History>("History");
@@ -85,7 +85,7 @@ namespace GifClient.ViewModels
 
         public HistoryViewModel()
         {
-            using (var db = new LiteDatabase(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "GifAdvanced",
+            using (var db = new LiteDatabase(Path.Combine(Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "GifAdvanced")).FullName,
                         "data.db")))
             {
                 var col = db.GetCollection<History>("History");

@@ -70,6 +70,9 @@ namespace GifClient.ViewModels
                     SetItems(previousItems);
                 }
                 layoutType = x.LayoutType;
+                // Ready when every cell holds a picture: slots past the layout's cells are set
+                // only with filled ones.
+                IsReady = GetItems(x).All(o => !o.Empty);
             });
 
             // Recomputes the canvas only after images have been added (Init); before that a ratio
@@ -239,8 +242,8 @@ namespace GifClient.ViewModels
         }
 
         /// <summary>
-        /// At most 9 files are placed, one per tile of the current template; the count of files
-        /// then picks a template with a matching number of slots.
+        /// The count of files picks a template with as many tiles (at most 9 files are placed);
+        /// the files then fill its tiles in order.
         /// </summary>
         private async Task AddAsync(string[] files)
         {
@@ -252,18 +255,8 @@ namespace GifClient.ViewModels
                 System.IO.Directory.CreateDirectory(GModel.ProjectPath);
             }
 
-            // Tiles are taken from the template selected before the switch; the selection change
-            // below then copies them into the new template.
-            var sItem = GetItems(SelectedItem);
             await Task.Factory.StartNew(() =>
             {
-                // Assumes the current template has at least as many tiles as files placed, up to
-                // 9; fewer tiles would index past the list.
-                for (int i = 0; i < Math.Min(files.Length, 9); i++)
-                {
-                    sItem[i].FileName = files[i];
-                    Scale = 1;
-                }
                 //重新设置模板，这样不会有界面问题
                 Application.Current.Dispatcher.Invoke(() =>
                 {
@@ -289,6 +282,15 @@ namespace GifClient.ViewModels
                     {
                         SelectedItem = Pm.Items[13];
                     }
+                    // The selection change carried the filled tiles over; the files now replace
+                    // them from the first tile on.
+                    var sItem = GetItems(SelectedItem);
+                    for (int i = 0; i < Math.Min(files.Length, 9); i++)
+                    {
+                        sItem[i].FileName = files[i];
+                        Scale = 1;
+                    }
+                    IsReady = GetItems(SelectedItem).All(o => !o.Empty);
                 });
             });
             Loading = false;

@@ -414,6 +414,7 @@ namespace GifClient.ViewModels
                         }
                     }
                     VFile.Value= "";
+                    Init = false;
                 }).AddTo(Disposables);
             }
         }
@@ -618,7 +619,7 @@ namespace GifClient.ViewModels
                         // Only the header is read, to get the real output size for the history
                         // entry.
                         SKImageInfo imageInfo = SKBitmap.DecodeBounds(outfile);
-                        using (var db = new LiteDatabase(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "GifAdvanced", "data.db")))
+                        using (var db = new LiteDatabase(Path.Combine(Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "GifAdvanced")).FullName, "data.db")))
                         {
                             var col = db.GetCollection<History>("History");
 

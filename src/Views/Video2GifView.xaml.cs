@@ -99,6 +99,16 @@ namespace GifClient.Views
 			}
 		}
 
+		private void Border_DragEnter(object sender, DragEventArgs e)
+		{
+			vm.DragEnterCmd.Execute(e);
+		}
+
+		private async void Border_Drop(object sender, DragEventArgs e)
+		{
+			await vm.DropUploadAsync(e);
+		}
+
 		private void Loaded1(object sender, RoutedEventArgs e)
 		{
 			(double, double) dpi = GetDpiFromVisual(this);
