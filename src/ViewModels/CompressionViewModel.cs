@@ -186,9 +186,10 @@ namespace GifClient.ViewModels
                             Directory.CreateDirectory(this.Outdir);
 
                         // A file already under the limit is marked done without running the
-                        // encoder, and no OutFile is set for it.
+                        // encoder; it opens as it is.
                         if (c.Length < outSize)
                         {
+                            c.OutFile = c.FileName;
                             c.State = 2;
                             c.NewLength = c.Length;
                             c.Check = true;

@@ -648,7 +648,7 @@ public class EditorViewModel : ViewModelBase
         opt.Zoom = Convert.ToSingle(yanh) / gm.CHeight;
       var img = new ImgUtil();
       img.Generate(opt, dir, quality, Config.Instance.TempDir);
-      using (var db = new LiteDatabase(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "GifAdvanced", "data.db")))
+      using (var db = new LiteDatabase(Path.Combine(Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "GifAdvanced")).FullName, "data.db")))
       {
         var cc = db.GetCollection<History>("History");
         var hh = new History

@@ -908,8 +908,8 @@ namespace GifClient.ViewModels
                 var option = new GMOption
                 {
                     BgColor = Gm.BgColor,
-                    Width = Gm.InitWidth,
-                    Height = Gm.InitHeight
+                    Width = Gm.CWidth,
+                    Height = Gm.CHeight
                 };
                 foreach (var item in Gm.Items)
                 {

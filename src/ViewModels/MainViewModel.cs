@@ -201,6 +201,7 @@ namespace GifClient.ViewModels
         {
             // Local state is cleared and "novip" is published before the server call, so the UI
             // shows logged out even if the request fails.
+            string url = UrlHelp.BaseUrl + string.Format("?class=WeChat&type=Logout&token=YOUR_API_TOKEN&soft_type={0}&user_id={1}&open_key={2}&t={3}", UrlHelp.SoftType, UserConfig.Instance.Uid, UserConfig.Instance.OpenKey, DateTime.Now.Ticks);
             UserConfig.Delete();
             Login.UserPhoto = "";
             Login.Nickname = "登录";
@@ -211,7 +212,6 @@ namespace GifClient.ViewModels
             // inner request has started, not until it finishes.
             await Task.Factory.StartNew(async () =>
             {
-                string url = UrlHelp.BaseUrl + string.Format("?class=WeChat&type=Logout&token=YOUR_API_TOKEN&soft_type={0}&user_id={1}&open_key={2}&t={3}", UrlHelp.SoftType, UserConfig.Instance.Uid, UserConfig.Instance.OpenKey, DateTime.Now.Ticks);
                 // Two retries, after 5 ms and 10 ms, so at most three attempts.
                 // ExecuteAndCaptureAsync returns the last failure instead of throwing it.
                 await Policy.Handle<Exception>().WaitAndRetryAsync(new[] { TimeSpan.FromMilliseconds(5), TimeSpan.FromMilliseconds(10) }).ExecuteAndCaptureAsync(async () =>
@@ -353,8 +353,7 @@ namespace GifClient.ViewModels
                     break;
 
                 case "检查更新":
-                    dialog.Content = new UpdateView() { DataContext = new UpdateViewModel() { CloseAction = async () => await DialogCoordinator.HideMetroDialogAsync(this, dialog) } };
-                    await DialogCoordinator.ShowMetroDialogAsync(this, dialog);
+                    await CheckUpdate();
                     break;
                 default:
                     break;

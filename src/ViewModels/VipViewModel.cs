@@ -221,6 +221,7 @@ namespace GifClient.ViewModels
         }
         public AsyncReactiveCommand PaymentQRCmd => new AsyncReactiveCommand().WithSubscribe(() =>
         {
+            olPageId = 0;
             return GetPaymentQRAsync();
         }).AddTo(Disposables);
         /// <summary>
