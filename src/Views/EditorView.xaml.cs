@@ -26,6 +26,16 @@ namespace GifClient.Views
             InitializeComponent();
 
             vm = DataContext as EditorViewModel;
+            // A new pattern resets the view model's range to the whole length, also when the
+            // length stays the same (Reverse).
+            vm.PropertyChanged += (s, e) =>
+            {
+                if (e.PropertyName == nameof(EditorViewModel.Pattern))
+                {
+                    crop.StartTime = 0;
+                    crop.EndTime = crop.Maximum;
+                }
+            };
         }
 
         private void GenerateView_SizeChanged(object sender, SizeChangedEventArgs e)
