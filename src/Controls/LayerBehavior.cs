@@ -41,6 +41,9 @@ namespace GifClient.Controls
                 element.MouseMove += Element_MouseMove;
                 element.MouseLeftButtonUp -= Element_MouseLeftButtonUp;
                 element.MouseLeftButtonUp += Element_MouseLeftButtonUp;
+                // A drag also ends when the capture is lost (a dialog opens, the window loses focus).
+                element.LostMouseCapture -= Element_LostMouseCapture;
+                element.LostMouseCapture += Element_LostMouseCapture;
             }
         }
 
@@ -90,9 +93,12 @@ namespace GifClient.Controls
 
         private static void Element_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
-            var element = (FrameworkElement)sender;
-            element.ClearValue(StartProperty);
-            element.ReleaseMouseCapture();
+            ((FrameworkElement)sender).ReleaseMouseCapture();
+        }
+
+        private static void Element_LostMouseCapture(object sender, MouseEventArgs e)
+        {
+            ((FrameworkElement)sender).ClearValue(StartProperty);
         }
     }
 }

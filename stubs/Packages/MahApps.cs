@@ -1,5 +1,5 @@
 // Stand-in for the MahApps.Metro package's dialogs: DialogCoordinator shows a dialog centred over the main
-// window's content on a dimmed layer until it is hidden; ShowMessageAsync shows a one-button message.
+// window's content (a Grid) on a dimmed layer until it is hidden; ShowMessageAsync shows a one-button message.
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
@@ -65,11 +65,6 @@ namespace MahApps.Metro.Controls.Dialogs
     {
         public static readonly IDialogCoordinator Instance = new DialogCoordinator();
 
-        /// <summary>Replaces the main window's content once; the original content stays first, dialog layers go above it.</summary>
-        class DialogHost : Grid
-        {
-        }
-
         public Task ShowMetroDialogAsync(object context, BaseMetroDialog dialog, MetroDialogSettings settings = null)
         {
             return Application.Current.Dispatcher.InvokeAsync(() =>
@@ -113,19 +108,11 @@ namespace MahApps.Metro.Controls.Dialogs
             }).Task.Unwrap();
         }
 
-        static DialogHost Host()
-        {
-            Window window = Application.Current.MainWindow;
-            if (window.Content is DialogHost host)
-            {
-                return host;
-            }
-            var content = (UIElement)window.Content;
-            host = new DialogHost();
-            window.Content = host;
-            host.Children.Add(content);
-            return host;
-        }
+        /// <summary>
+        /// The main window's content is a Grid and the dialog layers go above what it holds, so the window's
+        /// views are never moved (moving them would unload and load them again).
+        /// </summary>
+        static Grid Host() => (Grid)Application.Current.MainWindow.Content;
 
         static void Remove(BaseMetroDialog dialog)
         {

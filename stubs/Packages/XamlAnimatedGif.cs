@@ -30,6 +30,9 @@ namespace XamlAnimatedGif
         static void OnSourceUriChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             var image = (Image)d;
+            // An Image that comes back on screen (a view shown again) reports its GIF as loaded again.
+            image.Loaded -= Image_Loaded;
+            image.Loaded += Image_Loaded;
             image.BeginAnimation(Image.SourceProperty, null);
             image.Source = null;
             // CropViewModel resets ImagePath to an empty string.
@@ -50,6 +53,15 @@ namespace XamlAnimatedGif
             image.Source = frames[0].Frame;
             image.BeginAnimation(Image.SourceProperty, animation);
             image.RaiseEvent(new RoutedEventArgs(LoadedEvent, image));
+        }
+
+        static void Image_Loaded(object sender, RoutedEventArgs e)
+        {
+            var image = (Image)sender;
+            if (image.Source != null)
+            {
+                image.RaiseEvent(new RoutedEventArgs(LoadedEvent, image));
+            }
         }
 
         /// <summary>Each GIF frame drawn over what the previous ones left, as full logical-screen bitmaps with their delays.</summary>
