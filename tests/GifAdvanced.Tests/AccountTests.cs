@@ -59,6 +59,8 @@ namespace GifAdvanced.Tests
             var result = await CheckCodeAsync(store.SmsCode(Phone) + "1");
             Assert.Equal("false", result.GetProperty("status").ToString().ToLower());
             Assert.NotEmpty(result.GetProperty("error_msg").GetString());
+            // A query the service does not know is answered with an error status.
+            Assert.False((await UrlHelp.GetAsync(UrlHelp.BaseUrl + "?class=System&type=Nothing", 0)).success);
 
             await app.DisposeAsync();
             var (success, _) = await UrlHelp.GetAsync(UrlHelp.BaseUrl + "?class=System&type=GetConfig");
