@@ -68,8 +68,8 @@ namespace FFMediaToolkit.Decoding
         }
     }
 
-    /// <summary>Nothing stays open: every frame is a separate ffmpeg run, so Dispose has nothing to release.</summary>
-    public class MediaFile : IDisposable
+    /// <summary>Nothing stays open: every frame is a separate ffmpeg run.</summary>
+    public class MediaFile
     {
         MediaFile(VideoStream video)
         {
@@ -87,10 +87,6 @@ namespace FFMediaToolkit.Decoding
                 Duration = analysis.Duration
             };
             return new MediaFile(new VideoStream(path, info));
-        }
-
-        public void Dispose()
-        {
         }
     }
 }
