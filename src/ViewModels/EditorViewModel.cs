@@ -637,7 +637,7 @@ public class EditorViewModel : ViewModelBase
       var quality = new int[] { 60, 80, 100 }[vm.Huazhi];
       var wh = new int[] { 240, 360, 450, 480, 750, 1280 }[vm.Chicun];
       // The largest size exports from the capped source size kept in yanw and yanh, not the
-      // on-screen canvas. Zoom carries the ratio from canvas height to that size.
+      // on-screen canvas, shaped by JSWH. Zoom carries the ratio from canvas height to the output height.
       if (wh == 1280)
       {
         opt.Width = yanw;
@@ -645,7 +645,7 @@ public class EditorViewModel : ViewModelBase
       }
       opt.JSWH(Ratio, wh);
       if (wh == 1280)
-        opt.Zoom = Convert.ToSingle(yanh) / gm.CHeight;
+        opt.Zoom = Convert.ToSingle(opt.Height) / gm.CHeight;
       var img = new ImgUtil();
       img.Generate(opt, dir, quality, Config.Instance.TempDir);
       using (var db = new LiteDatabase(Path.Combine(Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "GifAdvanced")).FullName, "data.db")))

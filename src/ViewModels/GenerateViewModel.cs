@@ -976,8 +976,8 @@ namespace GifClient.ViewModels
                 int[] picsize = { 240, 360, 450, 480, 750, 1280 };
                 var quality = picquality[vm.Huazhi];
                 var pixSize = picsize[vm.Chicun];
-                // The largest size exports at the original first-frame pixels. Zoom maps preview
-                // coordinates to that size, e.g. yanh 960 with CHeight 480 gives 2.
+                // The largest size exports from the original first-frame pixels, shaped by JSWH. Zoom
+                // maps preview coordinates to the output, e.g. output height 960 with CHeight 480 gives 2.
                 if (pixSize == 1280)
                 {
                     option.Width = yanw;
@@ -987,7 +987,7 @@ namespace GifClient.ViewModels
 
                 if (pixSize == 1280)
                 {
-                    option.Zoom = Convert.ToSingle(yanh) / gm.CHeight;
+                    option.Zoom = Convert.ToSingle(option.Height) / gm.CHeight;
                 }
 
 
