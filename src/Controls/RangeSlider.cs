@@ -9,11 +9,13 @@ namespace GifClient.Controls
     /// <summary>
     /// A slider with a lower and an upper thumb, drawn in code. Either thumb or the range between
     /// them can be dragged; a press elsewhere on the track brings the nearer thumb there. The span
-    /// stays between 0 and MaxSpan: moving one end past MaxSpan pulls the other along.
+    /// stays between MinSpan and MaxSpan: moving one end past MaxSpan pulls the other along.
     /// </summary>
     public class RangeSlider : Control
     {
         const double ThumbWidth = 10;
+        // The smallest UpperValue - LowerValue, so the range is never empty.
+        const double MinSpan = 0.1;
 
         enum Part { None, Lower, Upper, Range }
 
@@ -91,7 +93,7 @@ namespace GifClient.Controls
 
         void SetLower(double v)
         {
-            v = Math.Clamp(v, Minimum, Math.Max(Minimum, UpperValue));
+            v = Math.Clamp(v, Minimum, Math.Max(Minimum, UpperValue - MinSpan));
             SetCurrentValue(LowerValueProperty, v);
             if (UpperValue - v > MaxSpan)
             {
@@ -101,7 +103,7 @@ namespace GifClient.Controls
 
         void SetUpper(double v)
         {
-            v = Math.Clamp(v, Math.Min(LowerValue, Maximum), Maximum);
+            v = Math.Clamp(v, Math.Min(LowerValue + MinSpan, Maximum), Maximum);
             SetCurrentValue(UpperValueProperty, v);
             if (v - LowerValue > MaxSpan)
             {
