@@ -308,6 +308,9 @@ namespace GifClient.ViewModels
             // directly into it.
             VCont = new WriteableBitmap(MediaFile.Video.Info.FrameSize.Width, MediaFile.Video.Info.FrameSize.Height, DpiX, DpiY, PixelFormats.Bgr24, null);
             pos = TimeSpan.Zero;
+            // Draws the new video's frame even when the selection comes out as before.
+            opos = TimeSpan.FromDays(1.0);
+            resetEvent.Set();
             MaxTime = info.Duration;
             SelectionStart = TimeSpan.Zero;
             // The default selection is the first 5 seconds, or the first second when the clip is 5
@@ -612,7 +615,7 @@ namespace GifClient.ViewModels
                         // is layers.Count + 1.
                         gifGen = gifGen.AddFileInput(palette, false);
                         gifGen.OutputToFile(outfile, true, options => options
-                            .WithCustomArgument(filtercomplex + $"[x];[x][{(ovs.Count == 0 ? 1 : 2)}:v]paletteuse")
+                            .WithCustomArgument(filtercomplex + $"[x];[x][{layers.Count + 1}:v]paletteuse")
                             .Loop(0).WithFramerate(new int[] { 7, 10, 15 }[vm.Liucan])
                             .WithVideoBitrate(400 * quality)).ProcessAsynchronously().Wait();
 
