@@ -605,7 +605,7 @@ namespace GifClient.ViewModels
                         Img = outPath,
                         CreateTime = DateTime.Now,
                         FileSize = new System.IO.FileInfo(outPath).Length,
-                        Size = $"{width}x{height}"
+                        Size = $"{Convert.ToInt32(width * scale)}x{Convert.ToInt32(height * scale)}"
                     };
                     // create a unique index
                     helloImagesCollection.EnsureIndex(x => x.CreateTime, true);
