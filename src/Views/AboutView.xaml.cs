@@ -9,6 +9,8 @@ namespace GifClient.Views
     {
         public AboutView()
         {
+            // The settings folder that the link opens is made here, as a new profile has none yet.
+            System.IO.Directory.CreateDirectory(Util.Config.Dir);
             InitializeComponent();
         }
     }
