@@ -78,8 +78,9 @@ namespace ApiServer
                 case "System/LoginStatistics":
                     return Results.Json(new { success = true });
                 case "System/GetConfig":
-                    // No phone binding after a scan; Alipay by QR code in the app ("official" would send it to a web page).
-                    return Ok(new { binding_phone = false, engine = "f2f" });
+                    // A scan of an account with no phone leads to the bind step when the setting BindingPhone is on;
+                    // Alipay by QR code in the app ("official" would send it to a web page).
+                    return Ok(new { binding_phone = config.GetValue("BindingPhone", true), engine = "f2f" });
                 case "User/GetUserInfo":
                 {
                     var user = store.FindUser(arg("user_id"), arg("open_key"));
