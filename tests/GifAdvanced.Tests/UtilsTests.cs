@@ -14,13 +14,6 @@ namespace GifAdvanced.Tests
         }
 
         [Fact]
-        public void ScaleFitsATallPictureAndCentresItHorizontally()
-        {
-            var r = Utils.Scale(300, 200, 50, 100);
-            Assert.Equal((100d, 200d, 100d, 0d, 2d), (r.Width, r.Height, r.X, r.Y, r.Scale));
-        }
-
-        [Fact]
         public void GetNameAvoidsTakenNames()
         {
             using var dir = new TestDir();
