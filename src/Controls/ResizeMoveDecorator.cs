@@ -28,6 +28,8 @@ namespace GifClient.Controls {
 		}
 
 		private ResizMoveAdorner adorner;
+		// A rectangle set before the control has an adorner layer, applied when it is loaded.
+		private Rect? pendingRectangle;
 		public Rect ClippingRectangle {
 			get {
 				// Before an adorner exists, this reads as Rect.Empty instead of throwing.
@@ -40,13 +42,14 @@ namespace GifClient.Controls {
 			}
 			set {
 				try {
-					// Setting the rectangle before Loaded builds the adorner first, and any
-					// failure here is swallowed.
+					// Setting the rectangle before Loaded builds the adorner first. Without an
+					// adorner layer that fails, and the value waits for Loaded.
 					if (adorner == null)
 						Init();
 					adorner.ClippingRectangle = value;
 				}
 				catch {
+					pendingRectangle = value;
 				}
 			}
 		}
@@ -57,6 +60,10 @@ namespace GifClient.Controls {
 
 		private void ResizeMoveDecorator_Loaded(object sender, RoutedEventArgs e) {
 			Init();
+			if (pendingRectangle is Rect rect) {
+				adorner.ClippingRectangle = rect;
+				pendingRectangle = null;
+			}
 		}
 		public void HideAdorner() {
 			if (adorner != null)

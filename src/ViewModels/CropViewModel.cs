@@ -97,8 +97,7 @@ namespace GifClient.ViewModels
             {
                 return;
             }
-            // Only the first dropped file is loaded, but the drop is accepted if any of the files
-            // has a .gif extension, so fileNames[0] may not be a GIF.
+            // Only the first dropped file with a .gif extension is loaded.
             var exs = fileNames.Select(s => Path.GetExtension(s).ToLowerInvariant()).ToList();
             string[] media = new string[] { ".gif" };
             var count = exs.Count(x => !string.IsNullOrEmpty(x) && media.Contains(Path.GetExtension(x)));
@@ -106,22 +105,25 @@ namespace GifClient.ViewModels
             {
                 return;
             }
+            var file = fileNames[exs.FindIndex(x => media.Contains(x))];
             Loading = true;
             // The short delay lets the UI render the Loading state before the Bitmap decode
             // starts.
             await Task.Delay(30);
-            await Task.Run(() =>
+            var load = Task.Run(() =>
             {
-                GetSize(fileNames[0]);
+                GetSize(file);
                 // W, H and imgResolution are set off the UI thread in GetSize; the path and the
                 // state flags are set on the dispatcher.
                 App.Current.Dispatcher.Invoke(() =>
                 {
-                    this.ImagePath = fileNames[0];
+                    this.ImagePath = file;
                     Loading = false;
                     Init = true;
                 });
             });
+            // A GIF that cannot be read ends the loading state and leaves the view empty.
+            try { await load; } catch (Exception) { Loading = false; }
         }
 
         public ReactiveCommand<DragEventArgs> DragEnterCmd
@@ -147,7 +149,7 @@ namespace GifClient.ViewModels
                 Directory.CreateDirectory(Config.Instance.TempDir);
             Loading = true;
             await Task.Delay(30);
-            await Task.Factory.StartNew(() =>
+            var load = Task.Factory.StartNew(() =>
             {
                 GetSize(openFileDialog.FileName);
                 App.Current.Dispatcher.Invoke(() =>
@@ -157,6 +159,7 @@ namespace GifClient.ViewModels
                     Init = true;
                 });
             });
+            try { await load; } catch (Exception) { Loading = false; }
         }
 
         /// <summary>
@@ -258,9 +261,9 @@ namespace GifClient.ViewModels
                     catch
                     {
                         // The existing file could not be deleted, so a fresh name is taken from
-                        // Utils.GetName and the output path is rebuilt from it. That path does not
-                        // re-add ".gif" the way the first one did.
-                        vm.FileName.Value = Path.GetFileName(Utils.GetName(Path.Combine(vm.Outdir.Value, vm.FileName.Value)));
+                        // Utils.GetName, which keeps the ".gif" of dd, and the output path is
+                        // rebuilt from it.
+                        vm.FileName.Value = Path.GetFileName(Utils.GetName(dd));
                         dd = Path.Combine(vm.Outdir.Value, vm.FileName.Value);
                     }
                 }
@@ -269,9 +272,9 @@ namespace GifClient.ViewModels
                     f.Directory.Create();
                 }
                 // Blocks the calling thread until the external tool exits, so the history entry
-                // below is written only after the output file exists; a failed run is swallowed
-                // inside CMDAsync, and the FileInfo length read then throws if no file was
-                // produced.
+                // below is written only after the output file exists. A tool that fails to start
+                // or throws fails the save here, and a failed run that writes no file makes the
+                // FileInfo length read throw.
                 CMDAsync(new string[] { "--crop",
                                         string.Format("{0},{1}+{2}x{3}",Rect.X,Rect.Y,Rect.Width,Rect.Height),
                                         "-i",ImagePath ,
@@ -335,15 +338,15 @@ namespace GifClient.ViewModels
                     }
                 }
 
-                // The tool is resolved from the current working directory, not the assembly
-                // folder, so changing the working directory breaks the lookup.
-                var res = await Instances.Instance.FinishAsync(Directory.GetCurrentDirectory() + "\\lib\\gifsicle\\x86\\gifsicle.exe ", arg2.ToString());
-                // Exceptions and non-zero exit codes never reach the caller; a failure is only
-                // written to standard error.
+                // The tool is resolved from the application folder, whatever the working directory.
+                var res = await Instances.Instance.FinishAsync(Path.Combine(AppContext.BaseDirectory, "lib\\gifsicle\\x86\\gifsicle.exe "), arg2.ToString());
+                // A non-zero exit code is only written to standard error, since gifsicle also
+                // exits with 1 after a warning such as a crop that does not fit; an exception
+                // reaches the caller.
                 if (res.ExitCode != 0)
                     Console.Error.WriteLine(string.Format("command failed with exit code {0}: {1}", res.ExitCode, string.Join('\n', res.ErrorData)));
             }
-            catch (Exception ex) { }
+            catch (Exception ex) { throw new Exception("gifsicle: " + ex.Message, ex); }
         }
 
         public AsyncReactiveCommand ResetCmd => new AsyncReactiveCommand()

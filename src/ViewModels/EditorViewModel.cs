@@ -230,7 +230,7 @@ public class EditorViewModel : ViewModelBase
       {
         Watermark = WatermarkState.Show;
       }
-    });
+    }).AddTo(Disposables);
   }
 
   public AsyncReactiveCommand<DragEventArgs> DropUploadCmd => new AsyncReactiveCommand<DragEventArgs>().WithSubscribe(x =>
@@ -272,9 +272,9 @@ public class EditorViewModel : ViewModelBase
       Directory.CreateDirectory(GModel.ProjectPath);
     gItems = new List<TS>();
     var imgw = 0; var imgh = 0;
-    await Task.Factory.StartNew(() =>
+    var load = Task.Factory.StartNew(() =>
     {
-      var decoder = new GifDecoder(fn);
+      using var decoder = new GifDecoder(fn);
       imgw = decoder.Width;
       imgh = decoder.Height;
       (int iw, int ih) yw;
@@ -346,6 +346,13 @@ public class EditorViewModel : ViewModelBase
       timeRange.EndTime = Max;
       GetTimeLineImgs(Max, gItems);
     });
+    try { await load; }
+    catch (Exception)
+    {
+      // A file that the decoder rejects ends the loading state, and the editor stays as it was.
+      Loading = false;
+      return;
+    }
     if (WBitmap != null)
     {
       WBitmap = null;
@@ -550,14 +557,14 @@ public class EditorViewModel : ViewModelBase
         {
           var obj = (GItem)item.Clone();
           // Clips a frame that straddles the range edge, e.g. frame 101–200 with trim start 150
-          // keeps 50 ms of Delay. When the range falls inside a single frame, only the start side
-          // is clipped.
+          // keeps 50 ms of Delay. When the range falls inside a single frame, both sides are
+          // clipped.
           if (obj.StartTime < timeRange.StartTime)
           {
             obj.Delay -= (timeRange.StartTime - obj.StartTime);
             obj.StartTime = Convert.ToInt32(timeRange.StartTime);
           }
-          else if (obj.EndTime > timeRange.EndTime)
+          if (obj.EndTime > timeRange.EndTime)
           {
             obj.Delay -= (obj.EndTime - timeRange.EndTime);
             obj.EndTime = Convert.ToInt32(timeRange.EndTime);
@@ -783,6 +790,8 @@ public class EditorViewModel : ViewModelBase
     // WBitmap at once.
     StopAnimation();
     cancellationTokenSource = new CancellationTokenSource();
+    // Each pair of loops checks its own token, so a later start's new source never revives them.
+    var token = cancellationTokenSource.Token;
     double curTime = 0;
     double interval = 5;
     // Without a bitmap there is nothing to draw into. The new token source is still created, so a
@@ -790,16 +799,17 @@ public class EditorViewModel : ViewModelBase
     if (WBitmap == null) return;
     Task.Factory.StartNew(async () =>
     {
-      while (!cancellationTokenSource.IsCancellationRequested)
+      while (!token.IsCancellationRequested)
       {
         try
         {
           stopwatch.Restart();
           // GifFrames is keyed by position in the start-time order. Between startIndex and
-          // endIndex every key is present, because the overlap test picks a contiguous run. If the
-          // dictionary is empty or is being rebuilt, the lookup throws and the catch below waits
-          // and retries.
-          var temp = GifFrames[gifIndex];
+          // endIndex every key is present, because the overlap test picks a contiguous run. It is
+          // read under the lock that GetIndexRange rebuilds it under; if it is empty, the lookup
+          // throws and the catch below waits and retries.
+          (string file, double milliseconds) temp;
+          lock (_lock) temp = GifFrames[gifIndex];
           using var bitmap = new System.Drawing.Bitmap(temp.file);
           var bitmapData = bitmap.LockBits(new System.Drawing.Rectangle(0, 0, bitmap.Width, bitmap.Height),
               System.Drawing.Imaging.ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
@@ -820,10 +830,13 @@ public class EditorViewModel : ViewModelBase
           {
             bitmap.UnlockBits(bitmapData);
           }
-          gifIndex++;
           // Playback wraps from the last frame in the trimmed range back to its first, so only
           // frames that overlap the time range are shown.
-          if (gifIndex > endIndex) { gifIndex = startIndex; }
+          lock (_lock)
+          {
+            gifIndex++;
+            if (gifIndex > endIndex) { gifIndex = startIndex; }
+          }
           stopwatch.Stop();
           // Frame wait is this frame's clamped duration minus the time spent decoding and drawing
           // it and 4 ms, divided by Fast. Example: 100 ms frame, 12 ms work, Fast 2 gives
@@ -837,10 +850,10 @@ public class EditorViewModel : ViewModelBase
           await Task.Delay((int)interval);
         }
       }
-    }, cancellationTokenSource.Token);
+    }, token);
     Task.Factory.StartNew(async () =>
     {
-      while (!cancellationTokenSource.IsCancellationRequested)
+      while (!token.IsCancellationRequested)
       {
         try
         {
@@ -861,7 +874,7 @@ public class EditorViewModel : ViewModelBase
           await Task.Delay((int)(interval / Fast));
         }
       }
-    }, cancellationTokenSource.Token);
+    }, token);
   }
 
   public void StopAnimation()

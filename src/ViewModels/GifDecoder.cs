@@ -41,14 +41,14 @@ namespace GifClient.ViewModels
                 switch (extension)
                 {
                     case ".png":
-                        pixmap.Encode(SKEncodedImageFormat.Png, 100).SaveTo(stream);
+                        using (var data = pixmap.Encode(SKEncodedImageFormat.Png, 100)) data.SaveTo(stream);
                         break;
                     case ".jpg":
                     case ".jpeg":
-                        pixmap.Encode(SKEncodedImageFormat.Jpeg, 100).SaveTo(stream);
+                        using (var data = pixmap.Encode(SKEncodedImageFormat.Jpeg, 100)) data.SaveTo(stream);
                         break;
                     default:
-                        pixmap.Encode(new SKWebpEncoderOptions(SKWebpEncoderCompression.Lossless, 100)).SaveTo(stream);
+                        using (var data = pixmap.Encode(new SKWebpEncoderOptions(SKWebpEncoderCompression.Lossless, 100))) data.SaveTo(stream);
                         break;
                 }
             }

@@ -10,9 +10,9 @@ namespace GifClient.ViewModels
 {
     /// <summary>
     /// Decodes the whole GIF with ImageSharp up front and saves single frames on request; the image
-    /// is released only by the finalizer.
+    /// is released by Dispose, or else by the finalizer.
     /// </summary>
-    public class GifDecoder2
+    public class GifDecoder2 : System.IDisposable
     {
         private readonly Image gifImage;
 
@@ -38,6 +38,12 @@ namespace GifClient.ViewModels
                 // GIF frame delay is stored in hundredths of a second, so 10 becomes 100 ms.
                 return gifImage.Frames[index].Metadata.GetGifMetadata().FrameDelay * 10;
             }
+        }
+
+        public void Dispose()
+        {
+            this.gifImage.Dispose();
+            System.GC.SuppressFinalize(this);
         }
 
         ~GifDecoder2()

@@ -22,10 +22,10 @@ namespace GifClient.Views
         private readonly CropViewModel ViewModel;
 
         /// <summary>
-        /// Shared by every CropView instance. It starts as NaN, so no rect is converted until the
-        /// first size change stores a positive scale.
+        /// This view's viewbox scale. It starts as NaN, so no rect is converted until the first
+        /// size change stores a positive scale.
         /// </summary>
-        private static double zoom = double.NaN;
+        private double zoom = double.NaN;
 
         public CropServices.CropService CropService { get; private set; }
 
@@ -308,6 +308,7 @@ namespace GifClient.Views
         private void Button_Click(object sender, RoutedEventArgs e)
         {
             rec.Rect = Rect.Empty;
+            ViewModel.Rect = Int32Rect.Empty;
             CropService?.Clear();
         }
     }

@@ -61,7 +61,7 @@ namespace GifClient.Views
                     ssc.ScrollToHorizontalOffset((e.ExtentWidth - e.ViewportWidth) / 2);
                 }
             }
-            else if (vboxct.ScaleX == 1)
+            else if (Math.Abs(vboxct.ScaleX) == 1)
             {
                 vboxtt.X = 0;
                 vboxtt.Y = 0;
