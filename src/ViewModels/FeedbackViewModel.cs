@@ -15,7 +15,8 @@ namespace GifClient.ViewModels
         public Action CloseAction { get; set; }
 
 
-        public ReactiveCommand CloseCmd => new ReactiveCommand().WithSubscribe(() =>
+        private ReactiveCommand closeCmd;
+        public ReactiveCommand CloseCmd => closeCmd ??= new ReactiveCommand().WithSubscribe(() =>
         {
             this.CloseAction?.Invoke();
         }).AddTo(this.Disposables);

@@ -150,30 +150,49 @@ namespace GifClient.ViewModels
                     });
                     return;
                 }
-                JsonElement json = JsonSerializer.Deserialize<JsonElement>(content);
-                Application.Current.Dispatcher.Invoke(() => Url = json.GetProperty("result").GetString());
-                // Polling starts before Loading is cleared, because Check only schedules the loop
-                // and returns at once.
-                Check(json.GetProperty("guid").GetString());
+                try
+                {
+                    JsonElement json = JsonSerializer.Deserialize<JsonElement>(content);
+                    Application.Current.Dispatcher.Invoke(() => Url = json.GetProperty("result").GetString());
+                    // Polling starts before Loading is cleared, because Check only schedules the
+                    // loop and returns at once.
+                    Check(json.GetProperty("guid").GetString());
+                }
+                catch (Exception)
+                {
+                    // A body that is not the expected JSON fails like a failed request.
+                    Application.Current.Dispatcher.Invoke(() =>
+                    {
+                        Loading = false;
+                        Failure = true;
+                    });
+                    return;
+                }
                 Application.Current.Dispatcher.Invoke(() => Loading = false);
             });
         }
         private void Check(string guid)
         {
             // The source cancels itself after 60 seconds, which ends the polling loop. The
-            // registered callback runs on any cancellation, including the explicit Cancel calls
-            // below, so ShowRefresh also turns true after a successful scan or a switch to
-            // binding.
+            // registered callback runs on any cancellation of the current code, including the
+            // explicit Cancel calls below, so ShowRefresh also turns true after a successful scan
+            // or a switch to binding. A code still being polled is cancelled and released here,
+            // and its callback then leaves ShowRefresh alone.
+            var old = tokenSource;
             tokenSource = new CancellationTokenSource(60 * 1000);
+            // The loop below checks and cancels its own source, never a later code's.
+            var source = tokenSource;
+            old?.Cancel();
+            old?.Dispose();
             //超时后显示刷新按钮
-            tokenSource.Token.Register(() => Application.Current.Dispatcher.Invoke(() => ShowRefresh = true), true);
+            tokenSource.Token.Register(() => { if (tokenSource == source) Application.Current.Dispatcher.Invoke(() => ShowRefresh = true); }, true);
             //扫码轮询
             Task.Factory.StartNew(async () =>
             {
                 // The loop runs until the token is cancelled, either by the 60 second timeout or
                 // after a login or bind. Every unfinished or failed round waits 1.5 seconds, so
                 // about 40 rounds fit in one QR code's lifetime.
-                while (!tokenSource.IsCancellationRequested)
+                while (!source.IsCancellationRequested)
                 {
                     (bool success, string json) = await UrlHelp.GetAsync(
                     UrlHelp.BaseUrl + $"?class=WeChat&type=Polling&token=YOUR_API_TOKEN&soft_type={UrlHelp.SoftType}&guid={guid}&web=0&packagename={UrlHelp.Packagename}&version={Config.Instance.Version}&mac_id={UrlHelp.MacId}&t={DateTime.Now.Ticks}", 
@@ -222,7 +241,7 @@ namespace GifClient.ViewModels
                                 UserConfig.Instance.OpenKey = key;
                                 // Cancelling before break also shows the refresh state, through
                                 // the callback registered above.
-                                tokenSource.Cancel();
+                                source.Cancel();
                                 break;
                             }
                         }
@@ -236,7 +255,7 @@ namespace GifClient.ViewModels
                         //登录统计
                         await UrlHelp.GetAsync(UrlHelp.BaseUrl + $"?class=System&type=LoginStatistics&token=YOUR_API_TOKEN&soft_type={UrlHelp.SoftType}&user_id={UserConfig.Instance.Uid}&packagename={UrlHelp.Packagename}&version={Config.Instance.Version}&mac_id={UrlHelp.MacId}&t={DateTime.Now.Ticks}");
 
-                        tokenSource.Cancel();
+                        source.Cancel();
                     }
                     catch
                     {
@@ -246,7 +265,7 @@ namespace GifClient.ViewModels
                         continue;
                     }
                 }
-            }, tokenSource.Token);
+            }, source.Token);
         }
 
         async Task<bool> ShowBindTelAsync()
@@ -280,15 +299,24 @@ namespace GifClient.ViewModels
             {
                 return;
             }
-            JsonElement json = JsonSerializer.Deserialize<JsonElement>(content);
-            if (!json.TryGetProperty("success", out var success1) || !success1.GetBoolean())
+            try
             {
-                return;
+                JsonElement json = JsonSerializer.Deserialize<JsonElement>(content);
+                if (!json.TryGetProperty("success", out var success1) || !success1.GetBoolean())
+                {
+                    return;
+                }
+                JsonElement json2 = json.GetProperty("result");
+                if (!json2.TryGetProperty("status", out var status) || !status.GetBoolean())
+                {
+                    ErrorTip = json2.GetProperty("error_msg").GetString();
+                    return;
+                }
             }
-            JsonElement json2 = json.GetProperty("result");
-            if (!json2.TryGetProperty("status", out var status) || !status.GetBoolean())
+            catch (Exception)
             {
-                ErrorTip = json2.GetProperty("error_msg").GetString();
+                // A body that is not the expected JSON, or a status that is not a boolean.
+                ErrorTip = "请求失败，请重试。";
                 return;
             }
             // The countdown runs from 60 down to 1 at one-second steps, about a minute in total.
@@ -353,6 +381,7 @@ namespace GifClient.ViewModels
             catch (Exception e)
             {
                 LogUtil.Error(e, "登录错误");
+                ErrorTip = "请求失败，请重试。";
             }
         }
 

@@ -78,7 +78,8 @@ namespace GifClient.ViewModels
             Login.IsLogin = UserConfig.Instance.IsLogin;
         }
 
-        public ReactiveCommand<string> NavigateCommand => new ReactiveCommand<string>().WithSubscribe(x => MyNavigate(x)).AddTo(Disposables);
+        private ReactiveCommand<string> navigateCommand;
+        public ReactiveCommand<string> NavigateCommand => navigateCommand ??= new ReactiveCommand<string>().WithSubscribe(x => MyNavigate(x)).AddTo(Disposables);
 
         /// <summary>
         /// Maps short menu keys to region view names. An unknown key navigates nowhere and leaves

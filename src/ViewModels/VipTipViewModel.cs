@@ -19,17 +19,18 @@ namespace GifClient.ViewModels
             get => dialogResult;
             set => SetProperty(ref dialogResult, value);
         }
-        public ReactiveCommand CloseCmd => new ReactiveCommand().WithSubscribe(()=>
+        private ReactiveCommand closeCmd, continueCmd, choicePackageCmd;
+        public ReactiveCommand CloseCmd => closeCmd ??= new ReactiveCommand().WithSubscribe(()=>
         {
             CloseAction?.Invoke();
         }).AddTo(Disposables);
-        public ReactiveCommand ContinueCmd => new ReactiveCommand().WithSubscribe(() =>
+        public ReactiveCommand ContinueCmd => continueCmd ??= new ReactiveCommand().WithSubscribe(() =>
         {
             // Set before CloseAction so the caller can read the result once the dialog closes.
             DialogResult = false;
             CloseAction?.Invoke();
         }).AddTo(Disposables);
-        public ReactiveCommand ChoicePackageCmd => new ReactiveCommand().WithSubscribe(() =>
+        public ReactiveCommand ChoicePackageCmd => choicePackageCmd ??= new ReactiveCommand().WithSubscribe(() =>
         {
             DialogResult = true;
             CloseAction?.Invoke();

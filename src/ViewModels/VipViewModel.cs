@@ -260,7 +260,17 @@ namespace GifClient.ViewModels
                 // Alipay only: the server config decides whether payment opens in the browser
                 // instead of showing a QR.
                 var (isSuccess, content) = await UrlHelp.GetAsync(UrlHelp.BaseUrl+ "?class=System&type=GetConfig&token=YOUR_API_TOKEN&soft_type=" + UrlHelp.SoftType + "&&packagename=" + UrlHelp.Packagename + "&version=" + Config.Instance.Version, 2);
-                if (!isSuccess || string.IsNullOrEmpty(content)) return;
+                // Without the config no code is fetched: the spinner stops and the refresh button,
+                // which clears the recorded pair, asks again.
+                if (!isSuccess || string.IsNullOrEmpty(content))
+                {
+                    Application.Current.Dispatcher.Invoke(() =>
+                    {
+                        Loading = false;
+                        ShowRefresh = true;
+                    });
+                    return;
+                }
                     JsonElement doc = JsonSerializer.Deserialize<JsonElement>(content);
                     JsonElement val;
                     if (doc.TryGetProperty("success", out val))
@@ -284,6 +294,7 @@ namespace GifClient.ViewModels
             if (!isSuccess2 || string.IsNullOrEmpty(content2))
             {
                 LogUtil.Error("获取支付 URL 失败");
+                Application.Current.Dispatcher.Invoke(() => ShowRefresh = true);
                 return;
             }
 
@@ -307,6 +318,8 @@ namespace GifClient.ViewModels
                 //取消非相同页面二维码轮训
                 if (tokenSource != null && !tokenSource.IsCancellationRequested)
                 {
+                    // A replacement, not an expiry: no refresh prompt over the browser message.
+                    expireCancel = false;
                     tokenSource.Cancel();
                 }
                 OpenUrl(PaymentQrUrl);
@@ -326,24 +339,26 @@ namespace GifClient.ViewModels
                 PaymentQrUrl = pjson.GetProperty("url").GetString();
                 TipMessage = "请扫描支付";
             });
-            // Clearing expireCancel first makes the old token's callback skip the refresh prompt,
-            // since this cancel is a replacement, not an expiry.
-            if (tokenSource != null)
-            {
-                if (!tokenSource.Token.IsCancellationRequested)
-                {
-                    //取消非相同页面二维码轮训
-                    expireCancel = false;
-                    tokenSource.Cancel();
-                }
-            }
             // 300 seconds is the five-minute QR lifetime; the source cancels itself after 300 000
             // ms.
             int tl = 300;
             CancellationTokenSource tokenSourcex= new CancellationTokenSource(tl * 1000);
-            tokenSource = tokenSourcex;
+            // The swap is one step, so of two codes that arrive together each replaced source is
+            // cancelled below, and no polling or countdown is left running.
+            var replaced = Interlocked.Exchange(ref tokenSource, tokenSourcex);
+            // Clearing expireCancel first makes the old token's callback skip the refresh prompt,
+            // since this cancel is a replacement, not an expiry.
+            if (replaced != null)
+            {
+                if (!replaced.Token.IsCancellationRequested)
+                {
+                    //取消非相同页面二维码轮训
+                    expireCancel = false;
+                    replaced.Cancel();
+                }
+            }
             // Fires on timeout, on replacement by a newer QR and on the dialog closing.
-            tokenSource.Token.Register(() =>
+            tokenSourcex.Token.Register(() =>
             {
                 CancelHandleRegister();
             }, true);
@@ -351,7 +366,7 @@ namespace GifClient.ViewModels
             JsonElement tm = pjson.GetProperty("out_trade_no");
             // Not awaited, so polling runs in the background. CheckAsync sets expireCancel, so
             // from here a timeout shows the refresh prompt.
-            CheckAsync(tm.GetString(), ptype, tokenSource.Token);
+            CheckAsync(tm.GetString(), ptype, tokenSourcex.Token);
 
             // Ticks count 0, 1, 2 from the first second: tick 0 shows 299 and tick 299 shows 0.
             // Cancelling the token disposes the subscription.
@@ -363,7 +378,7 @@ namespace GifClient.ViewModels
                     Application.Current.Dispatcher.Invoke(() => {return TipMessage = sm; });
                 }
  
-            }, tokenSource.Token);
+            }, tokenSourcex.Token);
         }
         /// <summary>
         /// Called from the token callback, possibly off the UI thread, so view state goes through
