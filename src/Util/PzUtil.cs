@@ -31,7 +31,7 @@ namespace GifClient.Util {
             int outHeight = Convert.ToInt32(h * scale);
             List<FramePar> list = LayoutTypeDe(layoutType, items);
             List<FrameBase> frameList = GetFrameByDelay(outWidth, outHeight, list, layoutType, Convert.ToInt32(borderWidth * scale), borderColor, scale);
-            using (var file = IO.File.OpenWrite(saveFile)) {
+            using (var file = IO.File.Create(saveFile)) {
                 using (var gif = new GifFile(file) {
                     UseGlobalColorTable = false,
                     TransparentColor = System.Windows.Media.Colors.Transparent,
@@ -188,7 +188,7 @@ namespace GifClient.Util {
             List<FramePar> list = new List<FramePar>();
             if (item.IsGif) {
                 int total = 0;
-                GifDecoder gifDecoder = new GifDecoder(item.FileName);
+                using GifDecoder gifDecoder = new GifDecoder(item.FileName);
                 for (int i = 0; i < gifDecoder.FrameCount; i++) {
                     var saveTo = IO.Path.Combine(temp, $"{Guid.NewGuid().ToString()}.png");
                     int delay = gifDecoder.GetFrame(i, saveTo);

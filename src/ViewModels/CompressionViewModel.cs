@@ -143,15 +143,18 @@ namespace GifClient.ViewModels
             Regex regex = new Regex(@"\d+", RegexOptions.Compiled);
             await Task.Run(async delegate
             {
+                // The item being compressed, put back to pending if the batch fails on it.
+                Compression current = null;
                 try
                 {
                     int count = 0;
 
                     // Checked items are already done or up to date, and they do not count toward
-                    // the free-user limit.
-                    foreach (var c in this.Compressions)
+                    // the free-user limit. The run goes through a copy of the list, so files added
+                    // meanwhile wait for the next run and files deleted meanwhile are skipped.
+                    foreach (var c in this.Compressions.ToList())
                     {
-                        if (c.Check)
+                        if (c.Check || !this.Compressions.Contains(c))
                             continue;
 
                         if (tokenSource?.IsCancellationRequested == true)
@@ -163,6 +166,7 @@ namespace GifClient.ViewModels
                             break;
                         }
 
+                        current = c;
                         c.State = 1;
                         c.Progress = 2;
                         int progress = 5;
@@ -281,10 +285,8 @@ namespace GifClient.ViewModels
 
 
                             FileInfo fi = new FileInfo(ofile);
-                            // Unlike the other stages, this does not check that the file exists.
-                            // If the encoder wrote no file, reading Length throws, and the catch
-                            // below ends the whole batch.
-                            if (fi.Length < outSize)
+                            // If the encoder wrote no file, this stage ends and stage 3 tries on.
+                            if (fi.Exists && fi.Length < outSize)
                             {
                                 c.NewLength = fi.Length;
                                 isok = true;
@@ -292,7 +294,7 @@ namespace GifClient.ViewModels
                                 break;
                             }
 
-                            if (last != null && fi.Length > last)
+                            if (!fi.Exists || (last != null && fi.Length > last))
                             {
                                 break;
                             }
@@ -383,12 +385,20 @@ namespace GifClient.ViewModels
                         c.Check = true;
                     }
                 }
-                catch
+                catch (Exception e)
                 {
+                    // An error ends the run: it is logged and shown, and the item it stopped on
+                    // is pending again.
+                    LogUtil.Error(e.ToString());
+                    if (current?.State == 1)
+                    {
+                        current.State = 0;
+                        current.Progress = 0;
+                    }
+                    Application.Current.Dispatcher.Invoke(() => MessageBox.Show("压缩失败：" + e.Message));
                 }
             });
-            // The whole batch runs in a try/catch with an empty catch, so any exception silently
-            // ends the run. Loading is still reset here on the UI thread.
+            // Loading is reset here on the UI thread, after a finished or a failed run.
             await Application.Current.Dispatcher.BeginInvoke(new Action(() =>
             {
                 this.Loading = false;
@@ -519,9 +529,9 @@ namespace GifClient.ViewModels
             tokenSource = new CancellationTokenSource();
             try
             {
-                // The encoder path is built from the process working directory, not the executable
-                // location.
-                var arg = Directory.GetCurrentDirectory() + "\\lib\\gifsicle\\x86\\gifsicle.exe ";
+                // The encoder is resolved from the application folder, whatever the working
+                // directory.
+                var arg = Path.Combine(AppContext.BaseDirectory, "lib\\gifsicle\\x86\\gifsicle.exe ");
                 var sb = new StringBuilder();
                 foreach (var a in arguments)
                 {

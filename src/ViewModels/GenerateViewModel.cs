@@ -37,7 +37,8 @@ namespace GifClient.ViewModels
 
         DispatcherTimer dispatcherTimer = new DispatcherTimer();
 
-        double lastDelay = 2;
+        // -1 matches no frame's delay, so the first tick applies the first frame's delay.
+        double lastDelay = -1;
         
         object _lock = new object();
 
@@ -108,9 +109,9 @@ namespace GifClient.ViewModels
                 }
                 else if (o == WidthHeightRatio.D169)
                 {
-                    // 16:9 width comes from the initial height, e.g. height 360 gives width 640.
-                    // The height passed in is the current CHeight.
-                    var item = Utils.Scale(ActualWidth, ActualHeight, System.Convert.ToInt32(Gm.InitHeight / 9.0 * 16.0), Gm.CHeight);
+                    // 16:9 width comes from the initial height, e.g. height 360 gives width 640,
+                    // and is paired with that height whatever ratio was chosen before.
+                    var item = Utils.Scale(ActualWidth, ActualHeight, System.Convert.ToInt32(Gm.InitHeight / 9.0 * 16.0), Gm.InitHeight);
                     Gm.CWidth = (int)item.Width;
                     Gm.CHeight = (int)item.Height;
                     Scale = 1;
@@ -172,7 +173,7 @@ namespace GifClient.ViewModels
                 {
                     Watermark = WatermarkState.Show;
                 }
-            });
+            }).AddTo(Disposables);
         }
 
 
@@ -413,8 +414,18 @@ namespace GifClient.ViewModels
                     int nh = 0;
                     // The bitmap is disposed in the finally block. The continue statements after a
                     // failed save still pass through finally, so the source file handle is
-                    // released and the frame is skipped without being added.
-                    Image sImg = new System.Drawing.Bitmap(file);
+                    // released and the frame is skipped without being added. A file that cannot be
+                    // read as an image is skipped the same way.
+                    Image sImg;
+                    try
+                    {
+                        sImg = new System.Drawing.Bitmap(file);
+                    }
+                    catch (Exception ex)
+                    {
+                        LogUtil.Error(ex.ToString());
+                        continue;
+                    }
                     try
                     {
                         ExifRotate(sImg);

@@ -395,8 +395,9 @@ namespace GifClient.ViewModels
         /// <summary>
         /// 重新开始制作
         /// </summary>
+        private AsyncReactiveCommand<string> reStartCmd;
         public AsyncReactiveCommand<string> ReStartCmd
-            => new AsyncReactiveCommand<string>().WithSubscribe(async x =>
+            => reStartCmd ??= new AsyncReactiveCommand<string>().WithSubscribe(async x =>
             {
                 // Passing "no" skips the confirmation, used when restarting from the result
                 // dialog.
@@ -434,6 +435,16 @@ namespace GifClient.ViewModels
                 }
 
                 Init = false;
+                // Every template gets empty cells again, so no picture of the last GIF is carried
+                // into the new one.
+                var fresh = new PuzzleModel();
+                for (int i = 0; i < Pm.Items.Count; i++)
+                {
+                    var (item, empty) = (Pm.Items[i], fresh.Items[i]);
+                    (item.Item0, item.Item1, item.Item2, item.Item3, item.Item4, item.Item5, item.Item6, item.Item7, item.Item8)
+                        = (empty.Item0, empty.Item1, empty.Item2, empty.Item3, empty.Item4, empty.Item5, empty.Item6, empty.Item7, empty.Item8);
+                }
+                IsReady = false;
 
                 SelectedItem = Pm.Items[0];
 
@@ -554,7 +565,8 @@ namespace GifClient.ViewModels
                     }
                     catch
                     {
-                        vm.FileName.Value = System.IO.Path.GetFileName(Utils.GetName(System.IO.Path.Combine(vm.Outdir.Value, vm.FileName.Value)));
+                        // Utils.GetName keeps the .gif that outPath was given above.
+                        vm.FileName.Value = System.IO.Path.GetFileName(Utils.GetName(outPath));
                         outPath = System.IO.Path.Combine(vm.Outdir.Value, vm.FileName.Value);
                     }
                 }

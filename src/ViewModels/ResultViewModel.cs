@@ -84,11 +84,20 @@ namespace GifClient.ViewModels
         private async Task RunAsync()
         {
             // RunAction runs on a worker thread so the dialog stays responsive. If it throws, the
-            // exception surfaces here and the OK view is never shown.
-            await Task.Factory.StartNew(() =>
+            // exception surfaces here: the user is told and the dialog closes without the OK view.
+            try
             {
-                RunAction.Invoke();
-            }, tokenSource.Token);
+                await Task.Factory.StartNew(() =>
+                {
+                    RunAction.Invoke();
+                }, tokenSource.Token);
+            }
+            catch (Exception e)
+            {
+                MessageBox.Show("生成GIF失败：" + e.Message);
+                DialogResult = false;
+                return;
+            }
 
             // These setters run back on the UI context captured by the await, so the bound
             // visibility updates on the UI thread.

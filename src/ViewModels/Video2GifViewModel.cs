@@ -14,6 +14,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -64,7 +65,9 @@ namespace GifClient.ViewModels
                     update();
                 }
                 while (!Disposables.IsDisposed);
-            }).AddTo(this.Disposables);
+            });
+            // Disposal wakes the waiting loop, which then sees Disposables disposed and ends.
+            Disposable.Create(() => resetEvent.Set()).AddTo(this.Disposables);
 
             // A broker message of "isvip" lifts the watermark and raises the limit to 120. Any
             // other string shows the watermark and sets the limit back to 15.
@@ -80,7 +83,7 @@ namespace GifClient.ViewModels
                     Watermark = WatermarkState.Show;
                     MaxValue = 15;
                 }
-            });
+            }).AddTo(this.Disposables);
         }
 
 
@@ -401,7 +404,6 @@ namespace GifClient.ViewModels
                     // export.
                     if (x != "no")
                     {
-                        Init = false;
                         if (!Init)
                         {
                             return;
@@ -453,7 +455,7 @@ namespace GifClient.ViewModels
                     // show it.
                     if (!UserConfig.Instance.IsVip || Watermark == WatermarkState.Show)
                     {
-                        layers.Add(new GLayer() { Logo = Path.Combine(Directory.GetCurrentDirectory(), "wlogo.png"), X = -10, Y = -10 });
+                        layers.Add(new GLayer() { Logo = Path.Combine(AppContext.BaseDirectory, "wlogo.png"), X = -10, Y = -10 });
                     }
                     dialog.Content = new SaveSettingView() { DataContext = vm };
                     
