@@ -62,7 +62,7 @@ namespace GifClient.Util
         /// Reads the user's info into UserConfig (signed in, saved) and publishes "isvip" or "novip"
         /// on MessageBroker.Default. Returns whether it worked.
         /// </summary>
-        public static async Task<bool> GetUserInfonAsync(string uid = null)
+        public static async Task<bool> GetUserInfoAsync(string uid = null)
         {
             uid ??= UserConfig.Instance.Uid;
             var (success, content) = await GetAsync(BaseUrl + "?class=User&type=GetUserInfo&token=YOUR_API_TOKEN&soft_type=" + SoftType + "&user_id=" + uid + "&open_key=" + UserConfig.Instance.OpenKey + "&t=" + DateTime.Now.Ticks);
@@ -95,10 +95,10 @@ namespace GifClient.Util
         /// <summary>
         /// Refreshes the user's info; true only when it worked and PackDay grew (after a payment).
         /// </summary>
-        public static async Task<bool> CheckUserInfonAsync()
+        public static async Task<bool> CheckUserInfoAsync()
         {
             int oldPackDay = UserConfig.Instance.PackDay;
-            return await GetUserInfonAsync() && UserConfig.Instance.PackDay > oldPackDay;
+            return await GetUserInfoAsync() && UserConfig.Instance.PackDay > oldPackDay;
         }
     }
 }

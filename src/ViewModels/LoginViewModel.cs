@@ -205,16 +205,16 @@ namespace GifClient.ViewModels
                     }
                     try
                     {
-                        JsonElement json1 = JsonSerializer.Deserialize<JsonElement>(json);
+                        JsonElement root = JsonSerializer.Deserialize<JsonElement>(json);
                         // A missing or false "success" field means the poll is not usable yet, so
                         // the loop retries instead of failing.
-                        if (!json1.TryGetProperty("success", out var success1) || !success1.GetBoolean())
+                        if (!root.TryGetProperty("success", out var success1) || !success1.GetBoolean())
                         {
                             await Task.Delay(1500);
                             continue;
                         }
-                        JsonElement json2 = json1.GetProperty("result");
-                        var status = json2.GetProperty("status");
+                        JsonElement result = root.GetProperty("result");
+                        var status = result.GetProperty("status");
                         // Any status other than "success" means the code has not been confirmed
                         // yet, so the loop keeps waiting.
                         if (status.GetString() != "success")
@@ -222,16 +222,16 @@ namespace GifClient.ViewModels
                             await Task.Delay(1500);
                             continue;
                         }
-                        var uid = json2.GetProperty("user_id").GetString();
-                        var key = json2.GetProperty("open_key").GetString();
+                        var uid = result.GetProperty("user_id").GetString();
+                        var key = result.GetProperty("open_key").GetString();
 
                         // An empty phone number only forces the bind step when the service config
                         // asks for binding. Otherwise this falls through to a normal login.
-                        if (string.IsNullOrWhiteSpace(json2.GetProperty("phone").GetString()))
+                        if (string.IsNullOrWhiteSpace(result.GetProperty("phone").GetString()))
                         {
-                            bool success2 = await ShowBindTelAsync();
+                            bool bindPhone = await ShowBindTelAsync();
                             //修改状态以关闭二维码界面
-                            if (success2)
+                            if (bindPhone)
                             {
                                 // Uid and OpenKey are kept in memory but not saved.
                                 // LoginExecuteAsync sends the uid with the SMS check, and the
@@ -246,8 +246,8 @@ namespace GifClient.ViewModels
                             }
                         }
 
-                        SaveLoginSesstion(uid, key);
-                        await UrlHelp.GetUserInfonAsync(uid);
+                        SaveLoginSession(uid, key);
+                        await UrlHelp.GetUserInfoAsync(uid);
                         // Setting DialogResult closes the window, so it is marshalled to the UI
                         // thread. The statistics call after it is awaited but its result is
                         // ignored.
@@ -276,8 +276,7 @@ namespace GifClient.ViewModels
             // Any failed config request counts as "no binding needed", so the scan login proceeds
             // without a phone number.
             if (!json.TryGetProperty("success", out var success1) || !success1.GetBoolean()) return false;
-            JsonElement json1 = json.GetProperty("result");
-            return json1.GetProperty("binding_phone").GetBoolean();
+            return json.GetProperty("result").GetProperty("binding_phone").GetBoolean();
         }
 
         /// <summary>
@@ -306,10 +305,10 @@ namespace GifClient.ViewModels
                 {
                     return;
                 }
-                JsonElement json2 = json.GetProperty("result");
-                if (!json2.TryGetProperty("status", out var status) || !status.GetBoolean())
+                JsonElement result = json.GetProperty("result");
+                if (!result.TryGetProperty("status", out var status) || !status.GetBoolean())
                 {
-                    ErrorTip = json2.GetProperty("error_msg").GetString();
+                    ErrorTip = result.GetProperty("error_msg").GetString();
                     return;
                 }
             }
@@ -359,21 +358,21 @@ namespace GifClient.ViewModels
                     ErrorTip = "请求失败，请重试。";
                     return;
                 }
-                JsonElement json2 = json.GetProperty("result");
+                JsonElement result = json.GetProperty("result");
                 // The status is compared as lowercased text, so both a JSON false and the string
                 // "false" are read as a refusal.
-                if (json2.GetProperty("status").ToString().ToLower() == "false")
+                if (result.GetProperty("status").ToString().ToLower() == "false")
                 {
-                    ErrorTip = json2.GetProperty("error_msg").GetString();
+                    ErrorTip = result.GetProperty("error_msg").GetString();
                     return;
                 }
                 // ToString accepts user_id whether the service sends it as a number or as a
                 // string.
-                string uid = json2.GetProperty("user_id").ToString();
-                string key = json2.GetProperty("open_key").GetString();
+                string uid = result.GetProperty("user_id").ToString();
+                string key = result.GetProperty("open_key").GetString();
 
-                SaveLoginSesstion(uid, key);
-                await UrlHelp.GetUserInfonAsync(uid);
+                SaveLoginSession(uid, key);
+                await UrlHelp.GetUserInfoAsync(uid);
                 DialogResult = true;
                 //登录统计
                 await Task.Factory.StartNew(async () => await UrlHelp.GetAsync(UrlHelp.BaseUrl + $"?class=System&type=LoginStatistics&token=YOUR_API_TOKEN&soft_type={UrlHelp.SoftType}&user_id={UserConfig.Instance.Uid}&packagename={UrlHelp.Packagename}&version={Config.Instance.Version}&mac_id={UrlHelp.MacId}&t={DateTime.Now.Ticks}"));
@@ -389,7 +388,7 @@ namespace GifClient.ViewModels
         /// This saves uid and openkey in memory and persists them, so the session survives a
         /// restart.
         /// </summary>
-        void SaveLoginSesstion(string uid, string openkey)
+        void SaveLoginSession(string uid, string openkey)
         {
             UserConfig.Instance.Uid = uid;
             UserConfig.Instance.OpenKey = openkey;

@@ -235,7 +235,7 @@ namespace GifClient.ViewModels
                 return;
             }
 
-            bool result = await UrlHelp.GetUserInfonAsync();
+            bool result = await UrlHelp.GetUserInfoAsync();
             if (result)
             {
                 // CheckVip runs on a pool thread, so bound properties are updated through the UI
@@ -295,7 +295,7 @@ namespace GifClient.ViewModels
                             while (!tokenSource.IsCancellationRequested)
                             {
                                 await Task.Delay(1000);
-                                if (await UrlHelp.CheckUserInfonAsync())
+                                if (await UrlHelp.CheckUserInfoAsync())
                                 {
                                     // The poll loop is off the UI thread, so PackDay is set
                                     // through the dispatcher.

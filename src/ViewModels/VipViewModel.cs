@@ -17,10 +17,10 @@ namespace GifClient.ViewModels
         /// <summary>
         /// Static, so this lock is shared by every VipViewModel instance, not just one dialog.
         /// </summary>
-        private static object obj=new object();
+        private static object requestLock=new object();
         private CancellationTokenSource tokenSource;
         /// <summary>
-        /// Tells CancelHandleRegister whether the token ended on its own; only when true does it
+        /// Tells OnCodeCancelled whether the token ended on its own; only when true does it
         /// offer a refresh.
         /// </summary>
         private bool expireCancel = false;
@@ -29,7 +29,7 @@ namespace GifClient.ViewModels
         /// skipped.
         /// </summary>
         private bool oldPaymentWeixin=false;
-        private int olPageId;
+        private int oldPackageId;
         public Action CloseAction { get; set; }
         private bool? dialogResult;
         public bool? DialogResult
@@ -136,20 +136,20 @@ namespace GifClient.ViewModels
             {
                 if (SelectVipPackage != null)
                 {
-                    Task.Run((async () =>
+                    Task.Run(async () =>
                     {
                         await GetPaymentQRAsync();
-                    }));
+                    });
                 }
             }).AddTo(Disposables);
             this.ObserveProperty(o => o.SelectVipPackage, true).Subscribe(x =>
             {
                 if(x!=null)
                 {
-                    Task.Run((async () =>
+                    Task.Run(async () =>
                     {
                         await GetPaymentQRAsync();
-                    }));
+                    });
                 }
             }).AddTo(Disposables);
 
@@ -163,7 +163,7 @@ namespace GifClient.ViewModels
             // Loading stays on until the price request returns. The third package is preselected
             // only when all three ids arrived, and that selection triggers the first QR request.
             Loading = true;
-            Task.Factory.StartNew((async () =>
+            Task.Factory.StartNew(async () =>
             {
                 await Task.Delay(100);
                 var res= await GetPackage();
@@ -174,7 +174,7 @@ namespace GifClient.ViewModels
                         SelectVipPackage = VipPackage3;
                     });
                 }
-            }));
+            });
         }
 
         public ReactiveCommand CloseCmd => new ReactiveCommand().WithSubscribe(() =>
@@ -221,7 +221,7 @@ namespace GifClient.ViewModels
         }
         public AsyncReactiveCommand PaymentQRCmd => new AsyncReactiveCommand().WithSubscribe(() =>
         {
-            olPageId = 0;
+            oldPackageId = 0;
             return GetPaymentQRAsync();
         }).AddTo(Disposables);
         /// <summary>
@@ -230,12 +230,12 @@ namespace GifClient.ViewModels
         /// </summary>
         private async Task GetPaymentQRAsync()
         {
-            lock (obj)
+            lock (requestLock)
             {
                 // The pair is recorded before the request is sent, so later calls with the same
                 // pair return immediately whatever that request's outcome.
                 if (SelectVipPackage == null ||
-                    (SelectVipPackage.Id == olPageId && oldPaymentWeixin == paymentWeixin)
+                    (SelectVipPackage.Id == oldPackageId && oldPaymentWeixin == paymentWeixin)
                     )
                 {
                     return;
@@ -243,7 +243,7 @@ namespace GifClient.ViewModels
                 else
                 {
                     oldPaymentWeixin = paymentWeixin;
-                    olPageId = SelectVipPackage.Id;
+                    oldPackageId = SelectVipPackage.Id;
                 }
             }
             AliPaysPage = false;
@@ -277,9 +277,7 @@ namespace GifClient.ViewModels
                     {
                         if (val.GetBoolean() == true)
                         {
-                            JsonElement d = doc.GetProperty("result");
-                            d = d.GetProperty("engine");
-                            if (d.GetString() == "official")
+                            if (doc.GetProperty("result").GetProperty("engine").GetString() == "official")
                             {
                                 AliPaysPage = true;
                             }
@@ -287,10 +285,7 @@ namespace GifClient.ViewModels
                     }
             }
             var (isSuccess2, content2) = await UrlHelp.GetAsync(UrlHelp.BaseUrl+string.Format("?class=Pays&type={0}&token=YOUR_API_TOKEN&soft_type={1}&user_id={2}&pack_id={3}&packagename={4}&version={5}&mac_id=", ptype, UrlHelp.SoftType, UserConfig.Instance.Uid, SelectVipPackage.Id, UrlHelp.Packagename, Config.Instance.Version), 2);
-            Application.Current.Dispatcher.Invoke(() =>
-            {
-                return Loading = false;
-            });
+            Application.Current.Dispatcher.Invoke(() => Loading = false);
             if (!isSuccess2 || string.IsNullOrEmpty(content2))
             {
                 LogUtil.Error("获取支付 URL 失败");
@@ -313,8 +308,7 @@ namespace GifClient.ViewModels
             if (AliPaysPage)
             {
                 //打开支付宝支付界面，跳转打开官方支付网页
-                JsonElement jsonx = pjson.GetProperty("url");
-                PaymentQrUrl = jsonx.GetString();
+                PaymentQrUrl = pjson.GetProperty("url").GetString();
                 //取消非相同页面二维码轮训
                 if (tokenSource != null && !tokenSource.IsCancellationRequested)
                 {
@@ -341,11 +335,11 @@ namespace GifClient.ViewModels
             });
             // 300 seconds is the five-minute QR lifetime; the source cancels itself after 300 000
             // ms.
-            int tl = 300;
-            CancellationTokenSource tokenSourcex= new CancellationTokenSource(tl * 1000);
+            int lifetime = 300;
+            CancellationTokenSource newTokenSource= new CancellationTokenSource(lifetime * 1000);
             // The swap is one step, so of two codes that arrive together each replaced source is
             // cancelled below, and no polling or countdown is left running.
-            var replaced = Interlocked.Exchange(ref tokenSource, tokenSourcex);
+            var replaced = Interlocked.Exchange(ref tokenSource, newTokenSource);
             // Clearing expireCancel first makes the old token's callback skip the refresh prompt,
             // since this cancel is a replacement, not an expiry.
             if (replaced != null)
@@ -358,35 +352,33 @@ namespace GifClient.ViewModels
                 }
             }
             // Fires on timeout, on replacement by a newer QR and on the dialog closing.
-            tokenSourcex.Token.Register(() =>
+            newTokenSource.Token.Register(() =>
             {
-                CancelHandleRegister();
+                OnCodeCancelled();
             }, true);
 
-            JsonElement tm = pjson.GetProperty("out_trade_no");
-            // Not awaited, so polling runs in the background. CheckAsync sets expireCancel, so
+            // Not awaited, so polling runs in the background. PollPayment sets expireCancel, so
             // from here a timeout shows the refresh prompt.
-            CheckAsync(tm.GetString(), ptype, tokenSourcex.Token);
+            PollPayment(pjson.GetProperty("out_trade_no").GetString(), ptype, newTokenSource.Token);
 
             // Ticks count 0, 1, 2 from the first second: tick 0 shows 299 and tick 299 shows 0.
             // Cancelling the token disposes the subscription.
             Observable.Interval(TimeSpan.FromSeconds(1)).ObserveOnUIDispatcher().Subscribe(l => 
             {
-                if(l<= tl)
+                if(l<= lifetime)
                 {
-                    var sm = string.Format("还剩 {0} 秒", tl - l - 1);
-                    Application.Current.Dispatcher.Invoke(() => {return TipMessage = sm; });
+                    Application.Current.Dispatcher.Invoke(() => TipMessage = string.Format("还剩 {0} 秒", lifetime - l - 1));
                 }
  
-            }, tokenSourcex.Token);
+            }, newTokenSource.Token);
         }
         /// <summary>
         /// Called from the token callback, possibly off the UI thread, so view state goes through
         /// the dispatcher.
         /// </summary>
-        private void CancelHandleRegister()
+        private void OnCodeCancelled()
         {
-            Application.Current.Dispatcher.Invoke(() => { return Loading = false; });
+            Application.Current.Dispatcher.Invoke(() => Loading = false);
             if(!expireCancel)
             {
                 return;
@@ -402,7 +394,7 @@ namespace GifClient.ViewModels
         /// requests and responses without a success field are retried. Only result.status decides
         /// payment; the success value itself is not checked.
         /// </summary>
-        private void CheckAsync(string outTradeNo, string payType,CancellationToken cancellation)
+        private void PollPayment(string outTradeNo, string payType,CancellationToken cancellation)
         {
             expireCancel = true;
             // The token passed here only prevents the task from starting; once running, the loop
@@ -432,7 +424,7 @@ namespace GifClient.ViewModels
                     }
                     // User info is refreshed before DialogResult is set, because setting it closes
                     // the dialog and cancels this token.
-                    await UrlHelp.GetUserInfonAsync();
+                    await UrlHelp.GetUserInfoAsync();
                     Application.Current.Dispatcher.Invoke(() => {
                         DialogResult = true;
                         MessageBroker.Default.Publish("ReloadUserInfo");
@@ -450,7 +442,7 @@ namespace GifClient.ViewModels
             // The tick count makes every request URL different.
             var(isSuccess, content) = await UrlHelp.GetAsync(UrlHelp.BaseUrl + String.Format("?class=System&type=GetMemberPrice&token=YOUR_API_TOKEN&soft_type={0}&t={1}", UrlHelp.SoftType, DateTime.Now.Ticks), 2);
             // Cleared before the result is checked so the spinner also stops on failure.
-            Application.Current.Dispatcher.Invoke(() => { return Loading = false; });
+            Application.Current.Dispatcher.Invoke(() => Loading = false);
             if (!isSuccess || string.IsNullOrEmpty(content))
             {
                 LogUtil.Error("请求 URL 失败");
@@ -476,20 +468,20 @@ namespace GifClient.ViewModels
                 {
                     count++;
                     VipPackage vipPackage3 = new VipPackage() { Id = id, Name=name, Price = price, Abgimg = "/Resources/Img/user/m/bg3.png", Bgimg = "/Resources/Img/user/m/bg.png", Icon="/Resources/Img/user/m/s3.png", Discount = "1折",OriginalPrice=price * 10, Savemoney = price * 9 };
-                    Application.Current.Dispatcher.Invoke((() => { return VipPackage3 = vipPackage3; }));
+                    Application.Current.Dispatcher.Invoke(() => VipPackage3 = vipPackage3);
 
                 }
                 else if (id == 2)
                 {
                     count++;
                     VipPackage vipPackage2 = new VipPackage() { Id = id, Name=name, Price = price, Discount = "2折", OriginalPrice = price * 5, Savemoney = price * 4, Abgimg = "/Resources/Img/user/m/bg2.png", Bgimg = "/Resources/Img/user/m/bg.png", Icon = "/Resources/Img/user/m/s2.png" };
-                    Application.Current.Dispatcher.Invoke((() => { return VipPackage2 = vipPackage2; }));
+                    Application.Current.Dispatcher.Invoke(() => VipPackage2 = vipPackage2);
                 }
                 else if (id == 1)
                 {
                     count++;
                     VipPackage vipPackage1 = new VipPackage() { Id = id, Name=name, Price = price, Discount = "5折", OriginalPrice = price * 2, Savemoney = price, Abgimg = "/Resources/Img/user/m/bg1.png", Bgimg = "/Resources/Img/user/m/bg.png", Icon = "/Resources/Img/user/m/s1.png" };
-                    Application.Current.Dispatcher.Invoke((() => { return VipPackage1 = vipPackage1; }));
+                    Application.Current.Dispatcher.Invoke(() => VipPackage1 = vipPackage1);
                 }
             }
             return count == 3;

@@ -35,16 +35,16 @@ namespace GifAdvanced.Tests
             UserConfig.Instance.Uid = uid;
             UserConfig.Instance.OpenKey = result.GetProperty("open_key").GetString();
 
-            Assert.True(await UrlHelp.GetUserInfonAsync(uid));
+            Assert.True(await UrlHelp.GetUserInfoAsync(uid));
             UserConfig.Reload();
             Assert.Equal((uid, true, 0, false), (UserConfig.Instance.Uid, UserConfig.Instance.IsLogin, UserConfig.Instance.PackDay, UserConfig.Instance.IsVip));
             Assert.NotEqual("登录", UserConfig.Instance.Nickname);
             Assert.Equal(new[] { "novip" }, messages);
 
             store.MarkPaid(uid, 30);
-            Assert.True(await UrlHelp.CheckUserInfonAsync());
+            Assert.True(await UrlHelp.CheckUserInfoAsync());
             Assert.True(UserConfig.Instance.IsVip);
-            Assert.False(await UrlHelp.CheckUserInfonAsync());
+            Assert.False(await UrlHelp.CheckUserInfoAsync());
             Assert.Equal(new[] { "novip", "isvip", "isvip" }, messages);
         }
 
@@ -65,7 +65,7 @@ namespace GifAdvanced.Tests
             await app.DisposeAsync();
             var (success, _) = await UrlHelp.GetAsync(UrlHelp.BaseUrl + "?class=System&type=GetConfig");
             Assert.False(success);
-            Assert.False(await UrlHelp.GetUserInfonAsync("10001"));
+            Assert.False(await UrlHelp.GetUserInfoAsync("10001"));
             Assert.False(UserConfig.Instance.IsLogin);
         }
 
