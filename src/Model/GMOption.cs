@@ -30,7 +30,7 @@ namespace GifClient.Model
         /// size is kept, its longer side at most 1280. Zoom becomes output height over canvas height.
         /// Example: 400 x 300 with D169 and 450 gives 800 x 450, Zoom 1.5.
         /// </summary>
-        public void JSWH(WidthHeightRatio ratio, int size)
+        public void SetOutputSize(WidthHeightRatio ratio, int size)
         {
             double w = Width;
             double h = Height;

@@ -31,7 +31,7 @@ public class EditorViewModel : ViewModelBase
 {
   private CancellationTokenSource cancellationTokenSource;
   private IDialogCoordinator _dialogCoordinator;
-  private List<TS> gItems;
+  private List<FrameSpan> gItems;
   private Stopwatch stopwatch = new();
   public IDialogCoordinator DialogCoordinator { get => _dialogCoordinator; set => _dialogCoordinator = value; }
   public List<FontFamily> FontFamilys { get; } = new List<FontFamily>();
@@ -122,8 +122,8 @@ public class EditorViewModel : ViewModelBase
   /// 水印文字大小
   /// </summary>
   public int LogoSize { get => logoSize; set => SetProperty(ref logoSize, value); }
-  private int yanw;
-  private int yanh;
+  private int originalWidth;
+  private int originalHeight;
 
   public EditorViewModel(IDialogCoordinator dialogCoordinator)
   {
@@ -159,10 +159,8 @@ public class EditorViewModel : ViewModelBase
         if (o == WidthHeightRatio.Auto)
         {
           var t = Utils.Scale(ActualWidth, ActualHeight, Gm.InitWidth, Gm.InitHeight);
-          var w = t.Item1;
-          var h = t.Item2;
-          Gm.CWidth = (int)w;
-          Gm.CHeight = (int)h;
+          Gm.CWidth = (int)t.Width;
+          Gm.CHeight = (int)t.Height;
           Scale = 1;
         }
         else if (o == WidthHeightRatio.D169)
@@ -170,40 +168,33 @@ public class EditorViewModel : ViewModelBase
           // 16:9 width comes from the initial height, e.g. height 360 gives width 640, before
           // fitting into the view.
           var t = Utils.Scale(ActualWidth, ActualHeight, Convert.ToInt32(Gm.InitHeight / 9D * 16), Gm.InitHeight);
-          var w = t.Item1;
-          var h = t.Item2;
-          Gm.CWidth = (int)w;
-          Gm.CHeight = (int)h;
+          Gm.CWidth = (int)t.Width;
+          Gm.CHeight = (int)t.Height;
           Scale = 1;
         }
         else if (o == WidthHeightRatio.D11)
         {
           var i = Math.Max(Gm.InitHeight, Gm.InitWidth);
           var t = Utils.Scale(ActualWidth, ActualHeight, i, i);
-          var w = t.Item1;
-          var h = t.Item2;
-          Gm.CWidth = (int)w;
-          Gm.CHeight = (int)h;
+          Gm.CWidth = (int)t.Width;
+          Gm.CHeight = (int)t.Height;
           Scale = 1;
         }
         else if (o == WidthHeightRatio.Round)
         {
           var t = Utils.Scale(ActualWidth, ActualHeight, Gm.InitWidth, Gm.InitHeight);
-          var w = t.Item1;
-          var h = t.Item2;
-          Gm.CWidth = (int)w;
-          Gm.CHeight = (int)h;
+          Gm.CWidth = (int)t.Width;
+          Gm.CHeight = (int)t.Height;
           Scale = 1;
           // Corner radius of half the shorter side turns the canvas into a circle or capsule.
           Gm.Round = Math.Min(Gm.CWidth, Gm.CHeight) / 2;
         }
-        // Fits the initial image inside the new canvas. Item3 and Item4 are used as the image
-        // offset.
+        // Fits the initial image inside the new canvas. X and Y are used as the image offset.
         var t2 = Utils.Scale(Gm.CWidth, Gm.CHeight, Gm.InitWidth, Gm.InitHeight);
-        W = t2.Item1;
-        H = t2.Item2;
-        X = t2.Item3;
-        Y = t2.Item4;
+        W = t2.Width;
+        H = t2.Height;
+        X = t2.X;
+        Y = t2.Y;
         foreach (var item in Gm.Layers)
         {
           // Every layer goes back to 10,10 so it stays on the resized canvas.
@@ -215,8 +206,7 @@ public class EditorViewModel : ViewModelBase
     foreach (var item in Fonts.SystemFontFamilies)
     {
       // Only fonts that have a zh-cn family name are listed.
-      var l = item.FamilyNames.TryGetValue(System.Windows.Markup.XmlLanguage.GetLanguage("zh-cn"), out var name);
-      if (l)
+      if (item.FamilyNames.TryGetValue(System.Windows.Markup.XmlLanguage.GetLanguage("zh-cn"), out var name))
         FontFamilys.Add(new FontFamily(name));
     }
     // A broker message of "isvip" hides the watermark. Any other string shows it.
@@ -240,15 +230,15 @@ public class EditorViewModel : ViewModelBase
 
   public async Task DropUploadAsync(DragEventArgs e)
   {
-    var fs = (e.Data.GetData(DataFormats.FileDrop)) as string[];
-    if (fs == null) return;
-    if (fs.Length == 0) return;
+    var files = (e.Data.GetData(DataFormats.FileDrop)) as string[];
+    if (files == null) return;
+    if (files.Length == 0) return;
 
     var media = new string[] { ".gif" };
     // Only the first .gif in a multi-file drop is opened, and the extension check ignores case.
-    var ss = fs.Where(s => media.Contains(Path.GetExtension(s).ToLowerInvariant())).ToList();
-    if (ss.Count == 0) return;
-    await AddAsync(ss[0]);
+    var gifs = files.Where(s => media.Contains(Path.GetExtension(s).ToLowerInvariant())).ToList();
+    if (gifs.Count == 0) return;
+    await AddAsync(gifs[0]);
   }
 
   public AsyncReactiveCommand OpenGifFileCmd => new AsyncReactiveCommand().WithSubscribe(OpenGifFileAsync).AddTo(Disposables);
@@ -270,47 +260,47 @@ public class EditorViewModel : ViewModelBase
     Loading = true;
     if (!Directory.Exists(GModel.ProjectPath))
       Directory.CreateDirectory(GModel.ProjectPath);
-    gItems = new List<TS>();
+    gItems = new List<FrameSpan>();
     var imgw = 0; var imgh = 0;
     var load = Task.Factory.StartNew(() =>
     {
       using var decoder = new GifDecoder(fn);
       imgw = decoder.Width;
       imgh = decoder.Height;
-      (int iw, int ih) yw;
+      (int Width, int Height) size;
       // Caps the longer side at 1280 and keeps the aspect ratio, e.g. 2560x1440 becomes 1280x720.
       // The capped size is kept for full-size export.
       if (Math.Max(imgw, imgh) > 1280)
       {
         if (imgw > imgh)
         {
-          yw.iw = 1280;
-          yw.ih = Convert.ToInt32((yw.iw * imgh) / (float)imgw);
+          size.Width = 1280;
+          size.Height = Convert.ToInt32((size.Width * imgh) / (float)imgw);
         }
         else
         {
-          yw.ih = 1280;
-          yw.iw = Convert.ToInt32((yw.ih * imgw) / (float)imgh);
+          size.Height = 1280;
+          size.Width = Convert.ToInt32((size.Height * imgw) / (float)imgh);
         }
       }
       else
       {
-        yw.iw = imgw;
-        yw.ih = imgh;
+        size.Width = imgw;
+        size.Height = imgh;
       }
-      (yanw, yanh) = yw;
+      (originalWidth, originalHeight) = size;
 
       // Fits the capped size into the editor area. This sets the base canvas that the Ratio
       // handler rescales from.
-      var t = Utils.Scale(ActualWidth, ActualHeight, yw.iw, yw.ih);
-      yw.iw = (int)t.Item1;
-      yw.ih = (int)t.Item2;
-      Gm.InitWidth = yw.iw;
-      Gm.InitHeight = yw.ih;
-      Gm.CWidth = yw.iw;
-      Gm.CHeight = yw.ih;
-      W = yw.iw;
-      H = yw.ih;
+      var t = Utils.Scale(ActualWidth, ActualHeight, size.Width, size.Height);
+      size.Width = (int)t.Width;
+      size.Height = (int)t.Height;
+      Gm.InitWidth = size.Width;
+      Gm.InitHeight = size.Height;
+      Gm.CWidth = size.Width;
+      Gm.CHeight = size.Height;
+      W = size.Width;
+      H = size.Height;
       Scale = 1;
       Init = true;
       // Limits watermark text to a tenth of the canvas height.
@@ -319,28 +309,28 @@ public class EditorViewModel : ViewModelBase
       var start = 0;
       for (int i = 0; i < decoder.FrameCount; i++)
       {
-        var ss = Path.Combine(Config.Instance.TempDir, Guid.NewGuid().ToString() + ".png");
-        var dd = decoder.GetFrame(i, ss);
+        var frameFile = Path.Combine(Config.Instance.TempDir, Guid.NewGuid().ToString() + ".png");
+        var delay = decoder.GetFrame(i, frameFile);
         // Frames with a delay of zero or less are given 100 ms.
-        if (dd <= 0) dd = 100;
-        var ti = new Model.GItem()
+        if (delay <= 0) delay = 100;
+        var item = new Model.GItem()
         {
-          FileName = ss,
-          OW = yw.iw,
-          W = yw.iw,
-          OH = yw.ih,
-          H = yw.ih,
-          Delay = dd,
+          FileName = frameFile,
+          OW = size.Width,
+          W = size.Width,
+          OH = size.Height,
+          H = size.Height,
+          Delay = delay,
           X = 0,
           Y = 0,
           StartTime = start + (i == 0 ? 0 : 1),
-          EndTime = start + dd
+          EndTime = start + delay
         };
-        start += dd;
+        start += delay;
         // Gm.Items is bound to the UI, so items are added on the dispatcher, while decoding stays
         // on the worker task.
-        Application.Current.Dispatcher.Invoke(() => Gm.Items.Add(ti));
-        gItems.Add(new TS { StartTime = ti.StartTime, EndTime = ti.EndTime, FileName = ti.FileName });
+        Application.Current.Dispatcher.Invoke(() => Gm.Items.Add(item));
+        gItems.Add(new FrameSpan { StartTime = item.StartTime, EndTime = item.EndTime, FileName = item.FileName });
       }
       Max = Gm.Items.Max(o => o.EndTime);
       timeRange.EndTime = Max;
@@ -407,21 +397,21 @@ public class EditorViewModel : ViewModelBase
     };
     var result = openFileDialog.ShowDialog();
     if (result != true) return;
-    var ss = Path.Combine(GModel.ProjectPath, Guid.NewGuid().ToString() + ".png");
+    var file = Path.Combine(GModel.ProjectPath, Guid.NewGuid().ToString() + ".png");
 
-    using var sr = new System.Drawing.Bitmap(openFileDialog.FileName);
-    sr.Save(ss);
+    using var img = new System.Drawing.Bitmap(openFileDialog.FileName);
+    img.Save(file);
 
     // The logo is fitted into at most 10% of the canvas, capped at 70 pixels on each side.
-    var t = Utils.Scale(Math.Min(Gm.CWidth * 0.1, 70), Math.Min(Gm.CHeight * 0.1, 70), sr.Width, sr.Height);
-    var w = t.Item1;
-    var h = t.Item2;
+    var t = Utils.Scale(Math.Min(Gm.CWidth * 0.1, 70), Math.Min(Gm.CHeight * 0.1, 70), img.Width, img.Height);
+    var w = t.Width;
+    var h = t.Height;
 
     var g = new GLayer
     {
       Id = Guid.NewGuid().ToString(),
       IsImg = true,
-      Logo = ss,
+      Logo = file,
       W = w,
       H = h,
       X = (Gm.CWidth - w) / 2,
@@ -441,8 +431,8 @@ public class EditorViewModel : ViewModelBase
     {
       try
       {
-        var h = Gm.Layers.FirstOrDefault(o => o.Id == x);
-        Gm.Layers.Remove(h);
+        var layer = Gm.Layers.FirstOrDefault(o => o.Id == x);
+        Gm.Layers.Remove(layer);
         SelectedLayer.Value = initGLayer();
       }
       catch
@@ -552,30 +542,29 @@ public class EditorViewModel : ViewModelBase
       foreach (var item in Gm.Items.ToList())
       {
         var itemTR = new Rect(item.StartTime, 0, item.EndTime - item.StartTime, 5);
-        var b = curR.IntersectsWith(itemTR);
-        if (b)
+        if (curR.IntersectsWith(itemTR))
         {
-          var obj = (GItem)item.Clone();
+          var frame = (GItem)item.Clone();
           // Clips a frame that straddles the range edge, e.g. frame 101–200 with trim start 150
           // keeps 50 ms of Delay. When the range falls inside a single frame, both sides are
           // clipped.
-          if (obj.StartTime < timeRange.StartTime)
+          if (frame.StartTime < timeRange.StartTime)
           {
-            obj.Delay -= (timeRange.StartTime - obj.StartTime);
-            obj.StartTime = Convert.ToInt32(timeRange.StartTime);
+            frame.Delay -= (timeRange.StartTime - frame.StartTime);
+            frame.StartTime = Convert.ToInt32(timeRange.StartTime);
           }
-          if (obj.EndTime > timeRange.EndTime)
+          if (frame.EndTime > timeRange.EndTime)
           {
-            obj.Delay -= (obj.EndTime - timeRange.EndTime);
-            obj.EndTime = Convert.ToInt32(timeRange.EndTime);
+            frame.Delay -= (frame.EndTime - timeRange.EndTime);
+            frame.EndTime = Convert.ToInt32(timeRange.EndTime);
           }
           // Delay goes from milliseconds to seconds and is divided by the speed factor, so 100 ms
           // at Fast 2 becomes 0.05.
-          obj.Delay = (obj.Delay / fast) / 1000;
-          obj.Angle = Angle;
-          obj.FlipX = FlipX;
-          obj.FlipY = FlipY;
-          opt.Items.Add(obj);
+          frame.Delay = (frame.Delay / fast) / 1000;
+          frame.Angle = Angle;
+          frame.FlipX = FlipX;
+          frame.FlipY = FlipY;
+          opt.Items.Add(frame);
         }
       }
       if (UserConfig.Instance.IsVip)
@@ -592,9 +581,9 @@ public class EditorViewModel : ViewModelBase
         {
           if (!item.IsImg)
           {
-            var obj = (GLayer)item.Clone();
-            obj.Effects = Effects.None;
-            opt.Layers.Add(obj);
+            var layer = (GLayer)item.Clone();
+            layer.Effects = Effects.None;
+            opt.Layers.Add(layer);
           }
         }
       }
@@ -602,7 +591,7 @@ public class EditorViewModel : ViewModelBase
       // Show. ZIndex 999 keeps it above user layers.
       if (!UserConfig.Instance.IsVip || Watermark == WatermarkState.Show)
       {
-        var w = new GLayer
+        var mark = new GLayer
         {
           IsImg = false,
           Color = System.Windows.Media.Color.FromArgb(200, 255, 255, 255),
@@ -615,13 +604,13 @@ public class EditorViewModel : ViewModelBase
           Effects = Effects.None,
           ZIndex = 999
         };
-        opt.Layers.Add(w);
+        opt.Layers.Add(mark);
       }
 
-      var dir = Path.Combine(vm.Outdir.Value, vm.FileName.Value);
-      if (!dir.ToLower().EndsWith(".gif")) dir += ".gif";
+      var dest = Path.Combine(vm.Outdir.Value, vm.FileName.Value);
+      if (!dest.ToLower().EndsWith(".gif")) dest += ".gif";
 
-      FileInfo fileInfo = new FileInfo(dir);
+      FileInfo fileInfo = new FileInfo(dest);
       if (fileInfo.Exists)
       {
         try
@@ -633,7 +622,7 @@ public class EditorViewModel : ViewModelBase
           // If the existing file cannot be deleted, output goes to a name from Utils.GetName
           // instead.
           vm.FileName.Value = Path.GetFileName(Utils.GetName(Path.Combine(vm.Outdir.Value, vm.FileName.Value)));
-          dir = Path.Combine(vm.Outdir.Value, vm.FileName.Value);
+          dest = Path.Combine(vm.Outdir.Value, vm.FileName.Value);
         }
       }
       else
@@ -643,31 +632,32 @@ public class EditorViewModel : ViewModelBase
       }
       var quality = new int[] { 60, 80, 100 }[vm.Huazhi];
       var wh = new int[] { 240, 360, 450, 480, 750, 1280 }[vm.Chicun];
-      // The largest size exports from the capped source size kept in yanw and yanh, not the
-      // on-screen canvas, shaped by JSWH. Zoom carries the ratio from canvas height to the output height.
+      // The largest size exports from the capped source size kept in originalWidth and
+      // originalHeight, not the on-screen canvas, shaped by SetOutputSize. Zoom carries the ratio
+      // from canvas height to the output height.
       if (wh == 1280)
       {
-        opt.Width = yanw;
-        opt.Height = yanh;
+        opt.Width = originalWidth;
+        opt.Height = originalHeight;
       }
-      opt.JSWH(Ratio, wh);
+      opt.SetOutputSize(Ratio, wh);
       if (wh == 1280)
         opt.Zoom = Convert.ToSingle(opt.Height) / gm.CHeight;
       var img = new ImgUtil();
-      img.Generate(opt, dir, quality, Config.Instance.TempDir);
+      img.Generate(opt, dest, quality, Config.Instance.TempDir);
       using (var db = new LiteDatabase(Path.Combine(Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "GifAdvanced")).FullName, "data.db")))
       {
-        var cc = db.GetCollection<History>("History");
-        var hh = new History
+        var collection = db.GetCollection<History>("History");
+        var history = new History
         {
-          Name = Path.GetFileNameWithoutExtension(dir),
-          Img = dir,
+          Name = Path.GetFileNameWithoutExtension(dest),
+          Img = dest,
           CreateTime = DateTime.Now,
-          FileSize = new FileInfo(dir).Length,
+          FileSize = new FileInfo(dest).Length,
           Size = $"{opt.Width}x{opt.Height}",
         };
-        cc.EnsureIndex(x => x.CreateTime, true);
-        cc.Insert(hh);
+        collection.EnsureIndex(x => x.CreateTime, true);
+        collection.Insert(history);
       }
     };
 
@@ -683,9 +673,9 @@ public class EditorViewModel : ViewModelBase
 
   public ReactiveCommand<RoutedEventArgs> CropChangedCmd => new ReactiveCommand<RoutedEventArgs>().WithSubscribe(r =>
   {
-    var cc = r.Source as GifClient.Controls.CropControl;
-    timeRange.StartTime = cc.StartTime;
-    timeRange.EndTime = cc.EndTime;
+    var control = r.Source as GifClient.Controls.CropControl;
+    timeRange.StartTime = control.StartTime;
+    timeRange.EndTime = control.EndTime;
     GetIndexRange(timeRange);
   }).AddTo(Disposables);
 
@@ -708,9 +698,9 @@ public class EditorViewModel : ViewModelBase
     {
       // Ping-pong doubled the list with a reversed copy, so dropping the back half restores the
       // original frames.
-      var bc = Gm.Items.Count / 2;
-      var rr = Gm.Items.Count - 1;
-      for (int i = rr; i >= bc; i--)
+      var half = Gm.Items.Count / 2;
+      var last = Gm.Items.Count - 1;
+      for (int i = last; i >= half; i--)
       {
         Gm.Items.RemoveAt(i);
       }
@@ -727,16 +717,16 @@ public class EditorViewModel : ViewModelBase
     //新的效果
     if (newEffect == Pattern.PingPong)
     {
-      var rt = Gm.Items.ToList();
-      var ff = new List<GItem>();
-      foreach (var item in rt)
+      var items = Gm.Items.ToList();
+      var mirrored = new List<GItem>();
+      foreach (var item in items)
       {
         // Clones are appended so the mirrored half has its own StartTime and EndTime objects when
         // the timings are renumbered below.
-        ff.Add(item.Clone() as GItem);
+        mirrored.Add(item.Clone() as GItem);
       }
-      ff.Reverse();
-      foreach (var item in ff)
+      mirrored.Reverse();
+      foreach (var item in mirrored)
       {
         Gm.Items.Add(item);
       }
@@ -755,12 +745,12 @@ public class EditorViewModel : ViewModelBase
     var start = 0;
     for (int i = 0; i < Gm.Items.Count; i++)
     {
-      var ddd = Convert.ToInt32(Gm.Items[i].Delay);
+      var delay = Convert.ToInt32(Gm.Items[i].Delay);
       Gm.Items[i].StartTime = start + (i == 0 ? 0 : 1);
-      Gm.Items[i].EndTime = start + ddd;
-      start += ddd;
+      Gm.Items[i].EndTime = start + delay;
+      start += delay;
     }
-    gItems = Gm.Items.Select(o => new TS { StartTime = o.StartTime, EndTime = o.EndTime, FileName = o.FileName }).ToList();
+    gItems = Gm.Items.Select(o => new FrameSpan { StartTime = o.StartTime, EndTime = o.EndTime, FileName = o.FileName }).ToList();
     Max = Gm.Items.Max(o => o.EndTime);
     timeRange.EndTime = Max;
     // Any effect change resets the trim to the full length.
@@ -769,7 +759,7 @@ public class EditorViewModel : ViewModelBase
     GetIndexRange(timeRange);
   }
 
-  private void GetTimeLineImgs(double max, List<TS> ts)
+  private void GetTimeLineImgs(double max, List<FrameSpan> ts)
   {
     Application.Current.Dispatcher.Invoke(() => Imgs.Clear());
     var w = max / 10;
@@ -808,9 +798,9 @@ public class EditorViewModel : ViewModelBase
           // endIndex every key is present, because the overlap test picks a contiguous run. It is
           // read under the lock that GetIndexRange rebuilds it under; if it is empty, the lookup
           // throws and the catch below waits and retries.
-          (string file, double milliseconds) temp;
-          lock (_lock) temp = GifFrames[gifIndex];
-          using var bitmap = new System.Drawing.Bitmap(temp.file);
+          (string file, double milliseconds) frame;
+          lock (_lock) frame = GifFrames[gifIndex];
+          using var bitmap = new System.Drawing.Bitmap(frame.file);
           var bitmapData = bitmap.LockBits(new System.Drawing.Rectangle(0, 0, bitmap.Width, bitmap.Height),
               System.Drawing.Imaging.ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
           try
@@ -841,7 +831,7 @@ public class EditorViewModel : ViewModelBase
           // Frame wait is this frame's clamped duration minus the time spent decoding and drawing
           // it and 4 ms, divided by Fast. Example: 100 ms frame, 12 ms work, Fast 2 gives
           // (100-12-4)/2 = 42 ms. Never below 1 ms.
-          int d = (int)(((double)temp.milliseconds - stopwatch.ElapsedMilliseconds - 4) / Fast);
+          int d = (int)((frame.milliseconds - stopwatch.ElapsedMilliseconds - 4) / Fast);
           if (d <= 0) d = 1;
           await Task.Delay(d);
         }
@@ -928,7 +918,7 @@ public class EditorViewModel : ViewModelBase
 
   #region 帮助
 
-  private class TS { public double StartTime; public double EndTime; public string FileName; }
+  private class FrameSpan { public double StartTime; public double EndTime; public string FileName; }
 
   private BitmapImage SourceFrom(string fileSource, Rotation rotation = Rotation.Rotate0)
   {

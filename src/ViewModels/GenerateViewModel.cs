@@ -401,10 +401,10 @@ namespace GifClient.ViewModels
                 foreach (var file in files)
                 {
                     GItem item;
-                    // The file counter i keeps rising across calls and is not reset by restart, so
-                    // names stay unique within a session. A leftover file with the same name is
+                    // The file counter fileIndex keeps rising across calls and is not reset by
+                    // restart, so names stay unique within a session. A leftover file with the same name is
                     // deleted first.
-                    String desImg = Path.Combine(GModel.ProjectPath, i++ + ".png");
+                    String desImg = Path.Combine(GModel.ProjectPath, fileIndex++ + ".png");
 
                     if (File.Exists(desImg))
                     {
@@ -478,8 +478,8 @@ namespace GifClient.ViewModels
 
                         if (!Init)
                         {
-                            yanw = nw;
-                            yanh = nh;
+                            originalWidth = nw;
+                            originalHeight = nh;
                             var res = Utils.Scale(ActualWidth, ActualHeight, nw, nh);
                             nw = (int)res.Width;
                             nh = (int)res.Height;
@@ -832,13 +832,13 @@ namespace GifClient.ViewModels
             SelectedItem = null;
             Gm = new GModel();
             SelectedLayer.Value = initGLayer();
-            sindex = 0;
+            previewIndex = 0;
             lastDelay = 0;
 
 
         }).AddTo(Disposables);
-        private int sindex;
-        private int i = 1;
+        private int previewIndex;
+        private int fileIndex = 1;
 
 
 
@@ -942,9 +942,9 @@ namespace GifClient.ViewModels
                     {
                         if (!item.IsImg)
                         {
-                            var btmp = (GLayer)item.Clone();
-                            btmp.Effects = Effects.None;
-                            option.Layers.Add(btmp);
+                            var layer = (GLayer)item.Clone();
+                            layer.Effects = Effects.None;
+                            option.Layers.Add(layer);
                         }
                     }
                 }
@@ -987,14 +987,15 @@ namespace GifClient.ViewModels
                 int[] picsize = { 240, 360, 450, 480, 750, 1280 };
                 var quality = picquality[vm.Huazhi];
                 var pixSize = picsize[vm.Chicun];
-                // The largest size exports from the original first-frame pixels, shaped by JSWH. Zoom
-                // maps preview coordinates to the output, e.g. output height 960 with CHeight 480 gives 2.
+                // The largest size exports from the original first-frame pixels, shaped by
+                // SetOutputSize. Zoom maps preview coordinates to the output, e.g. output height 960
+                // with CHeight 480 gives 2.
                 if (pixSize == 1280)
                 {
-                    option.Width = yanw;
-                    option.Height = yanh;
+                    option.Width = originalWidth;
+                    option.Height = originalHeight;
                 }
-                option.JSWH(Ratio, pixSize);
+                option.SetOutputSize(Ratio, pixSize);
 
                 if (pixSize == 1280)
                 {
@@ -1011,7 +1012,7 @@ namespace GifClient.ViewModels
                 imgUtil.Generate(option, dest, quality, Config.Instance.TempDir);
 
                 // 保存记录
-                string myDocuments = Path.Combine((Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments)), "GifAdvanced");
+                string myDocuments = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "GifAdvanced");
                 string dbPath = Path.Combine(myDocuments, "data.db");
                 if (!Directory.Exists(myDocuments))
                 {
@@ -1059,13 +1060,13 @@ namespace GifClient.ViewModels
                 {
                     // Advances to the next frame, wrapping to 0. Wrapping also covers the index
                     // being left out of range after frames are deleted.
-                    sindex++;
-                    if (sindex >= Gm.Items.Count)
+                    previewIndex++;
+                    if (previewIndex >= Gm.Items.Count)
                     {
-                        sindex = 0;
+                        previewIndex = 0;
                     }
 
-                    SelectedItem = Gm.Items[sindex];
+                    SelectedItem = Gm.Items[previewIndex];
                     // The interval is only reset when the delay changes, so runs of frames with
                     // equal delays keep the same timer settings. Any exception, e.g. from an empty
                     // list, is swallowed.
@@ -1093,12 +1094,9 @@ namespace GifClient.ViewModels
             if (Init)
             {
                 var res = Utils.Scale(ActualWidth, ActualHeight, Gm.InitWidth, Gm.InitHeight);
-                var width = res.Width;
-                var height = res.Height;
-                var scale = res.Scale;
-                Scale = scale;
-                Gm.CWidth = (int)width;
-                Gm.CHeight = (int)height;
+                Scale = res.Scale;
+                Gm.CWidth = (int)res.Width;
+                Gm.CHeight = (int)res.Height;
                 // The round radius is only recomputed when round mode is active, that is when
                 // Round is above 0.
                 if (Gm.Round > 0)
@@ -1108,8 +1106,8 @@ namespace GifClient.ViewModels
             }
         }
 
-        int yanw;
-        int yanh;
+        int originalWidth;
+        int originalHeight;
 
         /// <summary>
         /// Default text settings that new text layers take from SelectedLayer.
