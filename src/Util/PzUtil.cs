@@ -13,11 +13,11 @@ using IO = System.IO;
 
 namespace GifClient.Util {
     public class PzUtil {
-        private string temp;
+        private string tempDir;
         private string saveFile;
 
-        public PzUtil(string save, int quality, string temp) {
-            this.temp = temp;
+        public PzUtil(string save, int quality, string tempDir) {
+            this.tempDir = tempDir;
             saveFile = save;
         }
 
@@ -29,7 +29,7 @@ namespace GifClient.Util {
 
             int outWidth = Convert.ToInt32(w * scale);
             int outHeight = Convert.ToInt32(h * scale);
-            List<FramePar> list = LayoutTypeDe(layoutType, items);
+            List<FramePar> list = DecodeLayout(layoutType, items);
             List<FrameBase> frameList = GetFrameByDelay(outWidth, outHeight, list, layoutType, Convert.ToInt32(borderWidth * scale), borderColor, scale);
             using (var file = IO.File.Create(saveFile)) {
                 using (var gif = new GifFile(file) {
@@ -40,19 +40,19 @@ namespace GifClient.Util {
                     SamplingFactor = 1
                 }) {
                     // Bytes per pixel; only 32-bit ARGB and 24-bit RGB set it.
-                    int cInt32 = 0;
+                    int bytesPerPixel = 0;
                     Int32Rect rect = new Int32Rect(0, 0, outWidth, outHeight);
                     foreach (var o in frameList) {
                         using (Bitmap map = new Bitmap(o.FileName)) {
                             if (map.PixelFormat == PixelFormat.Format32bppArgb) {
-                                cInt32 = 4;
+                                bytesPerPixel = 4;
                             } else if (map.PixelFormat == PixelFormat.Format24bppRgb) {
-                                cInt32 = 3;
+                                bytesPerPixel = 3;
                             }
                             var bit = map.LockBits(new Rectangle(0, 0, map.Width, map.Height), ImageLockMode.ReadOnly, map.PixelFormat);
                             // The copy assumes rows have no padding, so its length is width times
                             // height times bytes per pixel.
-                            byte[] buffer = new byte[map.Width * map.Height * cInt32];
+                            byte[] buffer = new byte[map.Width * map.Height * bytesPerPixel];
                             Marshal.Copy(bit.Scan0, buffer, 0, buffer.Length);
                             // Every frame is added as a full-size rectangle at the origin with the
                             // delay computed in GetFrameByDelay.
@@ -76,10 +76,11 @@ namespace GifClient.Util {
             int lower = 0;
             int index = 0;
             // The timeline runs until the longest source finishes; shorter sources are padded in
-            // LayoutTypeDe so every tick has something to draw in every cell.
+            // DecodeLayout so every tick has something to draw in every cell.
             int maxDelay = pairs.Max(o => o.End);
             // Each pass steps one tick past the previous boundary, which the Start = previous
-            // total + 1 convention in De and LayoutTypeDe relies on so the next frame is found.
+            // total + 1 convention in DecodeCell and DecodeLayout relies on so the next frame is
+            // found.
             do {
                 allDelay += 1;
                 // Sources active at this tick, grouped by cell; within a cell the entry with the
@@ -90,7 +91,7 @@ namespace GifClient.Util {
                 // lasts until some source changes. Example: cells ending at 100 and 150 give
                 // frames ending at 100 then 150.
                 allDelay = list.Min(o => o.End);
-                string saveFrameImge = IO.Path.Combine(temp, $"{index}.png");
+                string saveFrameImge = IO.Path.Combine(tempDir, $"{index}.png");
                 DrawImg(list, w, h, bWidth, bColor, layoutType, scale, saveFrameImge);
                 // GIF delay is the gap since the previous boundary; the first frame runs from 0.
                 // Example: boundaries 100, 150, 300 give delays 100, 50, 150.
@@ -106,13 +107,13 @@ namespace GifClient.Util {
         /// The layout code fixes how many items are read; items must hold at least that many
         /// entries, or indexing throws. An unknown code leaves the list empty.
         /// </summary>
-        private List<FramePar> LayoutTypeDe(string layoutType, List<Controls.PzLayItem> items) {
+        private List<FramePar> DecodeLayout(string layoutType, List<Controls.PzLayItem> items) {
             List<FramePar> list = new List<FramePar>();
             switch (layoutType) {
                 case "00":
                 case "01":
-                    list.AddRange(De(items[0], 0));
-                    list.AddRange(De(items[1], 1));
+                    list.AddRange(DecodeCell(items[0], 0));
+                    list.AddRange(DecodeCell(items[1], 1));
                     break;
                 case "02":
                 case "03":
@@ -120,37 +121,37 @@ namespace GifClient.Util {
                 case "05":
                 case "07":
                 case "08":
-                    list.AddRange(De(items[0], 0));
-                    list.AddRange(De(items[1], 1));
-                    list.AddRange(De(items[2], 2));
+                    list.AddRange(DecodeCell(items[0], 0));
+                    list.AddRange(DecodeCell(items[1], 1));
+                    list.AddRange(DecodeCell(items[2], 2));
                     break;
                 case "06":
                 case "09":
                 case "10":
                 case "11":
-                    list.AddRange(De(items[0], 0));
-                    list.AddRange(De(items[1], 1));
-                    list.AddRange(De(items[2], 2));
-                    list.AddRange(De(items[3], 3));
+                    list.AddRange(DecodeCell(items[0], 0));
+                    list.AddRange(DecodeCell(items[1], 1));
+                    list.AddRange(DecodeCell(items[2], 2));
+                    list.AddRange(DecodeCell(items[3], 3));
                     break;
                 case "12":
-                    list.AddRange(De(items[0], 0));
-                    list.AddRange(De(items[1], 1));
-                    list.AddRange(De(items[2], 2));
-                    list.AddRange(De(items[3], 3));
-                    list.AddRange(De(items[4], 4));
-                    list.AddRange(De(items[5], 5));
+                    list.AddRange(DecodeCell(items[0], 0));
+                    list.AddRange(DecodeCell(items[1], 1));
+                    list.AddRange(DecodeCell(items[2], 2));
+                    list.AddRange(DecodeCell(items[3], 3));
+                    list.AddRange(DecodeCell(items[4], 4));
+                    list.AddRange(DecodeCell(items[5], 5));
                     break;
                 case "13":
-                    list.AddRange(De(items[0], 0));
-                    list.AddRange(De(items[1], 1));
-                    list.AddRange(De(items[2], 2));
-                    list.AddRange(De(items[3], 3));
-                    list.AddRange(De(items[4], 4));
-                    list.AddRange(De(items[5], 5));
-                    list.AddRange(De(items[6], 6));
-                    list.AddRange(De(items[7], 7));
-                    list.AddRange(De(items[8], 8));
+                    list.AddRange(DecodeCell(items[0], 0));
+                    list.AddRange(DecodeCell(items[1], 1));
+                    list.AddRange(DecodeCell(items[2], 2));
+                    list.AddRange(DecodeCell(items[3], 3));
+                    list.AddRange(DecodeCell(items[4], 4));
+                    list.AddRange(DecodeCell(items[5], 5));
+                    list.AddRange(DecodeCell(items[6], 6));
+                    list.AddRange(DecodeCell(items[7], 7));
+                    list.AddRange(DecodeCell(items[8], 8));
                     break;
             }
             // The entry with the greatest End sets the length of the whole animation; every other
@@ -172,7 +173,7 @@ namespace GifClient.Util {
                     int maxEnd = sameItems.Max(o => o.End);
                     var item = sameItems[0];
                     // Start is one past this cell's last End, matching the tick convention used in
-                    // De.
+                    // DecodeCell.
                     list.Add(new FramePar() { Index = item.Index, Angle = item.Angle, FileName = item.FileName, X = item.X, Y = item.Y, H = item.H, W = item.W, Scale = item.Scale, IsStatic = item.IsStatic, End = maxEndItem.End, Start = maxEnd + 1 });
                 }
             }
@@ -184,13 +185,13 @@ namespace GifClient.Util {
         /// Decodes one cell's source into timed entries, writing each GIF frame to a uniquely named
         /// PNG in the temp folder.
         /// </summary>
-        private List<FramePar> De(Controls.PzLayItem item, int index) {
+        private List<FramePar> DecodeCell(Controls.PzLayItem item, int index) {
             List<FramePar> list = new List<FramePar>();
             if (item.IsGif) {
                 int total = 0;
                 using GifDecoder gifDecoder = new GifDecoder(item.FileName);
                 for (int i = 0; i < gifDecoder.FrameCount; i++) {
-                    var saveTo = IO.Path.Combine(temp, $"{Guid.NewGuid().ToString()}.png");
+                    var saveTo = IO.Path.Combine(tempDir, $"{Guid.NewGuid().ToString()}.png");
                     int delay = gifDecoder.GetFrame(i, saveTo);
                     // A zero delay is replaced with 100 so every frame takes time on the timeline
                     // and the boundary loop always moves forward.
@@ -203,7 +204,7 @@ namespace GifClient.Util {
                     total += delay;
                 }
             } else {
-                // A still picture covers only 0..1 here; LayoutTypeDe later stretches its End to
+                // A still picture covers only 0..1 here; DecodeLayout later stretches its End to
                 // the full animation length.
                 list.Add(new FramePar() { Index = index, IsStatic = true, X = (float)item.ImgX, Y = (float)item.ImgY, W = (float)item.ImgW, H = (float)item.ImgH, Scale = (float)item.ImgScale, Angle = (int)item.Angle, FileName = item.FileName, Start = 0, End = 1 });
             }
@@ -280,15 +281,13 @@ namespace GifClient.Util {
         /// </summary>
         public static SkiaSharp.SKBitmap Rotate(string fileName, double angle) {
             using SkiaSharp.SKBitmap bitmap = SkiaSharp.SKBitmap.Decode(fileName);
-            var angleHudu = (Math.PI * angle / 180.0);
-            // The names are swapped: cos holds |sin| and sin holds |cos|; the size formulas below
-            // use them in that swapped sense.
-            float cos = (float)Math.Abs(Math.Sin(angleHudu));
-            float sin = (float)Math.Abs(Math.Cos(angleHudu));
+            var radians = Math.PI * angle / 180.0;
+            float sin = (float)Math.Abs(Math.Sin(radians));
+            float cos = (float)Math.Abs(Math.Cos(radians));
             var origWidth = bitmap.Width;
             var origHeight = bitmap.Height;
-            var desWidth = (int)(sin * origWidth + cos * origHeight);
-            var desHeight = (int)(sin * origHeight + cos * origWidth);
+            var desWidth = (int)(cos * origWidth + sin * origHeight);
+            var desHeight = (int)(cos * origHeight + sin * origWidth);
             var skBitmap = new SkiaSharp.SKBitmap(desWidth, desHeight, false);
             using (var canvas = new SkiaSharp.SKCanvas(skBitmap)) {
                 // Move the origin to the new center, rotate, then shift back by half the source so
@@ -458,13 +457,12 @@ namespace GifClient.Util {
             SkiaSharp.SKPath skPath = new();
             skPath.AddRect(SkiaSharp.SKRect.Create(0, 0, imgw, imgh));
             var w = (imgw - border * 3f) / 2f;
-            // This full width is based on imgw, since it is used as the top cell's width.
-            var h1 = (imgw - border * 2f);
+            var fullWidth = (imgw - border * 2f);
             var h2 = (imgh - border * 3f) / 2f;
             using SkiaSharp.SKBitmap bitmap = new(imgw, imgh);
             using var canvas = new SkiaSharp.SKCanvas(bitmap);
             SkiaSharp.SKPath row1_1 = new();
-            row1_1.AddRect(SkiaSharp.SKRect.Create(border, border, h1, h2));
+            row1_1.AddRect(SkiaSharp.SKRect.Create(border, border, fullWidth, h2));
             SkiaSharp.SKPath row2_1 = new();
             row2_1.AddRect(SkiaSharp.SKRect.Create(border, border + h2 + border, w, h2));
             SkiaSharp.SKPath row2_2 = new();
