@@ -13,7 +13,7 @@ namespace GifClient.ViewModels
 		{
 			get
 			{
-				return new ReactiveCommand().WithSubscribe(delegate
+				return new ReactiveCommand().WithSubscribe(() =>
 				{
 					CloseAction?.Invoke();
 				}).AddTo(Disposables);
@@ -24,10 +24,9 @@ namespace GifClient.ViewModels
 		{
 			get
 			{
-				Action<string> execute = OpenUrl;
 				// Each read of this property builds a new command and adds it to Disposables, so a
 				// binding that re-reads it keeps adding subscriptions.
-				return new ReactiveCommand<string>().WithSubscribe(execute).AddTo(Disposables);
+				return new ReactiveCommand<string>().WithSubscribe(OpenUrl).AddTo(Disposables);
 			}
 		}
 

@@ -176,7 +176,7 @@ namespace GifClient.ViewModels
                         int outSize = Convert.ToInt32(regex.Match(c.OutSize).Value);
                         // The unscaled number goes into the output name, e.g. "a.gif" with a 500K
                         // limit becomes "a_500m.gif".
-                        int yuan = outSize;
+                        int limitNumber = outSize;
                         if (c.OutSize.Contains("10M") || c.OutSize.Contains("5M") || c.OutSize.Contains("3M") || c.OutSize.Contains("2M") || c.OutSize.Contains("1M"))
                         {
                             outSize = outSize * 1024 * 1024;
@@ -202,7 +202,7 @@ namespace GifClient.ViewModels
 
                         // The name is lower-cased before ".gif" is replaced, so an upper-case
                         // extension is also renamed.
-                        string ofile = Path.Combine(this.Outdir, Path.GetFileName(c.FileName).ToLower().Replace(".gif", "_" + yuan.ToString() + "m.gif"));
+                        string ofile = Path.Combine(this.Outdir, Path.GetFileName(c.FileName).ToLower().Replace(".gif", "_" + limitNumber.ToString() + "m.gif"));
 
                         bool isok = false;
                         int lossy = 20;
@@ -230,11 +230,11 @@ namespace GifClient.ViewModels
                                     scale -= scaleStep;
 
                                     await CMDAsync(new string[] {
-                                        "" + c.FileName + "",
+                                        c.FileName,
                                         "-o",
                                         ofile,
-                                        "--lossy=" + lossy + "",
-                                        "--scale=" + scale + "",
+                                        "--lossy=" + lossy,
+                                        "--scale=" + scale,
                                         "--colors=256",
                                         "--resize-method=sample" });
 
@@ -275,11 +275,11 @@ namespace GifClient.ViewModels
                             lossy += 20;
 
                             await CMDAsync(new string[] {
-                                "" + c.FileName + "",
+                                c.FileName,
                                 "-o",
                                 ofile,
-                                "--lossy=" + lossy + "",
-                                "--scale=" + scale + "",
+                                "--lossy=" + lossy,
+                                "--scale=" + scale,
                                 "--colors=256",
                                 "--resize-method=sample" });
 
@@ -337,9 +337,9 @@ namespace GifClient.ViewModels
                             }
 
                             await CMDAsync(new string[] {
-                                "--lossy=" + lossy + "",
-                                "--colors=" + colors + "",
-                                "--scale=" + scale + "",
+                                "--lossy=" + lossy,
+                                "--colors=" + colors,
+                                "--scale=" + scale,
                                 "--resize-method=sample",
                                 "-i",
                                 c.FileName,
@@ -531,7 +531,7 @@ namespace GifClient.ViewModels
             {
                 // The encoder is resolved from the application folder, whatever the working
                 // directory.
-                var arg = Path.Combine(AppContext.BaseDirectory, "lib\\gifsicle\\x86\\gifsicle.exe ");
+                var exe = Path.Combine(AppContext.BaseDirectory, "lib\\gifsicle\\x86\\gifsicle.exe ");
                 var sb = new StringBuilder();
                 foreach (var a in arguments)
                 {
@@ -547,7 +547,7 @@ namespace GifClient.ViewModels
                     }
                 }
                 instance = Instances.Instance.Start(
-                    arg,
+                    exe,
                     sb.ToString());
                 // A failing exit code is only logged. The callers decide success by looking at the
                 // output file size.

@@ -87,8 +87,7 @@ namespace GifClient.ViewModels
         /// <returns></returns>
         public async Task DropUploadAsync(DragEventArgs e)
         {
-            var fill = e.Data.GetData(DataFormats.FileDrop);
-            var fileNames = fill as string[];
+            var fileNames = e.Data.GetData(DataFormats.FileDrop) as string[];
             if (fileNames == null)
             {
                 return;
@@ -243,15 +242,15 @@ namespace GifClient.ViewModels
             rvm.Outdir = vm.Outdir.Value;
             rvm.RunAction = () =>
             {
-                string dd = Path.Combine(vm.Outdir.Value, vm.FileName.Value);
+                string outPath = Path.Combine(vm.Outdir.Value, vm.FileName.Value);
                 // The user may type a name without an extension; comparing in lower case accepts
                 // ".GIF" as well.
-                if (!dd.ToLower().EndsWith(".gif"))
+                if (!outPath.ToLower().EndsWith(".gif"))
                 {
-                    dd += ".gif";
+                    outPath += ".gif";
                 }
 
-                FileInfo f = new FileInfo(dd);
+                FileInfo f = new FileInfo(outPath);
                 if (f.Exists)
                 {
                     try
@@ -261,10 +260,10 @@ namespace GifClient.ViewModels
                     catch
                     {
                         // The existing file could not be deleted, so a fresh name is taken from
-                        // Utils.GetName, which keeps the ".gif" of dd, and the output path is
+                        // Utils.GetName, which keeps the ".gif" of outPath, and the output path is
                         // rebuilt from it.
-                        vm.FileName.Value = Path.GetFileName(Utils.GetName(dd));
-                        dd = Path.Combine(vm.Outdir.Value, vm.FileName.Value);
+                        vm.FileName.Value = Path.GetFileName(Utils.GetName(outPath));
+                        outPath = Path.Combine(vm.Outdir.Value, vm.FileName.Value);
                     }
                 }
                 else if (!f.Directory.Exists)
@@ -278,7 +277,7 @@ namespace GifClient.ViewModels
                 CMDAsync(new string[] { "--crop",
                                         string.Format("{0},{1}+{2}x{3}",Rect.X,Rect.Y,Rect.Width,Rect.Height),
                                         "-i",ImagePath ,
-                                        "-o",dd }).Wait();
+                                        "-o",outPath }).Wait();
                 string path = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "GifAdvanced");
                 if (!System.IO.Directory.Exists(path))
                     System.IO.Directory.CreateDirectory(path);
@@ -290,10 +289,10 @@ namespace GifClient.ViewModels
                     var collection = db.GetCollection<Model.History>("History");
                     var h = new Model.History()
                     {
-                        Name = System.IO.Path.GetFileNameWithoutExtension(dd),
-                        Img = dd,
+                        Name = System.IO.Path.GetFileNameWithoutExtension(outPath),
+                        Img = outPath,
                         CreateTime = System.DateTime.Now,
-                        FileSize = new System.IO.FileInfo(dd).Length,
+                        FileSize = new System.IO.FileInfo(outPath).Length,
                         Size = $"{Rect.Width}x{Rect.Height}"
                     };
                     // The index on CreateTime is unique, so two records with the same timestamp
@@ -322,7 +321,7 @@ namespace GifClient.ViewModels
         {
             try
             {
-                StringBuilder arg2 = new StringBuilder();
+                StringBuilder args = new StringBuilder();
                 foreach (var s in arguments)
                 {
                     // Arguments containing spaces are wrapped in double quotes so paths with
@@ -330,16 +329,16 @@ namespace GifClient.ViewModels
                     // escaped.
                     if (s.Contains(" "))
                     {
-                        arg2.Append("\"" + s + "\" ");
+                        args.Append("\"" + s + "\" ");
                     }
                     else
                     {
-                        arg2.Append(s + " ");
+                        args.Append(s + " ");
                     }
                 }
 
                 // The tool is resolved from the application folder, whatever the working directory.
-                var res = await Instances.Instance.FinishAsync(Path.Combine(AppContext.BaseDirectory, "lib\\gifsicle\\x86\\gifsicle.exe "), arg2.ToString());
+                var res = await Instances.Instance.FinishAsync(Path.Combine(AppContext.BaseDirectory, "lib\\gifsicle\\x86\\gifsicle.exe "), args.ToString());
                 // A non-zero exit code is only written to standard error, since gifsicle also
                 // exits with 1 after a warning such as a crop that does not fit; an exception
                 // reaches the caller.

@@ -284,10 +284,10 @@ namespace GifClient.ViewModels
                     }
                     // The selection change carried the filled tiles over; the files now replace
                     // them from the first tile on.
-                    var sItem = GetItems(SelectedItem);
+                    var cells = GetItems(SelectedItem);
                     for (int i = 0; i < Math.Min(files.Length, 9); i++)
                     {
-                        sItem[i].FileName = files[i];
+                        cells[i].FileName = files[i];
                         Scale = 1;
                     }
                     IsReady = GetItems(SelectedItem).All(o => !o.Empty);
@@ -303,44 +303,44 @@ namespace GifClient.ViewModels
         /// </summary>
         private List<PzLayItem> GetItems(PuzzleItem puzzleItem)
         {
-            var pp = new List<PzLayItem>();
+            var cells = new List<PzLayItem>();
             if (puzzleItem.Item0 != null)
             {
-                pp.Add(puzzleItem.Item0);
+                cells.Add(puzzleItem.Item0);
             }
             if (puzzleItem.Item1 != null)
             {
-                pp.Add(puzzleItem.Item1);
+                cells.Add(puzzleItem.Item1);
             }
             if (puzzleItem.Item2 != null)
             {
-                pp.Add(puzzleItem.Item2);
+                cells.Add(puzzleItem.Item2);
             }
             if (puzzleItem.Item3 != null)
             {
-                pp.Add(puzzleItem.Item3);
+                cells.Add(puzzleItem.Item3);
             }
             if (puzzleItem.Item4 != null)
             {
-                pp.Add(puzzleItem.Item4);
+                cells.Add(puzzleItem.Item4);
             }
             if (puzzleItem.Item5 != null)
             {
-                pp.Add(puzzleItem.Item5);
+                cells.Add(puzzleItem.Item5);
             }
             if (puzzleItem.Item6 != null)
             {
-                pp.Add(puzzleItem.Item6);
+                cells.Add(puzzleItem.Item6);
             }
             if (puzzleItem.Item7 != null)
             {
-                pp.Add(puzzleItem.Item7);
+                cells.Add(puzzleItem.Item7);
             }
             if (puzzleItem.Item8 != null)
             {
-                pp.Add(puzzleItem.Item8);
+                cells.Add(puzzleItem.Item8);
             }
-            return pp;
+            return cells;
         }
 
         /// <summary>
@@ -597,8 +597,8 @@ namespace GifClient.ViewModels
                     scale = chicun / Convert.ToSingle(Pm.CHeight);
                 }
 
-                PzUtil pu = new PzUtil(outPath, huazhi, Config.Instance.TempDir);
-                pu.Generate(width, height, layout, items, border, borderColor, scale);
+                PzUtil util = new PzUtil(outPath, huazhi, Config.Instance.TempDir);
+                util.Generate(width, height, layout, items, border, borderColor, scale);
 
                 //插入本地数据
                 string directoryPath = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "GifAdvanced");
@@ -610,7 +610,7 @@ namespace GifClient.ViewModels
                 // folder.
                 using (var data = new LiteDB.LiteDatabase(System.IO.Path.Combine(directoryPath, "data.db")))
                 {
-                    var helloImagesCollection = data.GetCollection<History>("History", LiteDB.BsonAutoId.ObjectId);
+                    var collection = data.GetCollection<History>("History", LiteDB.BsonAutoId.ObjectId);
                     History history = new History()
                     {
                         Name = System.IO.Path.GetFileNameWithoutExtension(outPath),
@@ -620,8 +620,8 @@ namespace GifClient.ViewModels
                         Size = $"{Convert.ToInt32(width * scale)}x{Convert.ToInt32(height * scale)}"
                     };
                     // create a unique index
-                    helloImagesCollection.EnsureIndex(x => x.CreateTime, true);
-                    helloImagesCollection.Insert(history);
+                    collection.EnsureIndex(x => x.CreateTime, true);
+                    collection.Insert(history);
                 }
 
             };

@@ -170,7 +170,7 @@ namespace GifClient.ViewModels
         /// <summary>
         /// Starts far from any real position, so the first update always draws a frame.
         /// </summary>
-        TimeSpan opos = TimeSpan.FromDays(1.0);
+        TimeSpan drawnPos = TimeSpan.FromDays(1.0);
         TimeSpan pos = TimeSpan.Zero;
 
         public ReactiveCollection<GLayer> Layers { get; } 
@@ -312,7 +312,7 @@ namespace GifClient.ViewModels
             VCont = new WriteableBitmap(MediaFile.Video.Info.FrameSize.Width, MediaFile.Video.Info.FrameSize.Height, DpiX, DpiY, PixelFormats.Bgr24, null);
             pos = TimeSpan.Zero;
             // Draws the new video's frame even when the selection comes out as before.
-            opos = TimeSpan.FromDays(1.0);
+            drawnPos = TimeSpan.FromDays(1.0);
             resetEvent.Set();
             MaxTime = info.Duration;
             SelectionStart = TimeSpan.Zero;
@@ -362,8 +362,8 @@ namespace GifClient.ViewModels
                         using var image = new System.Drawing.Bitmap(dlg.FileName);
                         // A new image layer is sized to fit within a quarter of the video, up to
                         // 100 px per side. It is placed 5 to 19 px from the top-left corner.
-                        var (DW, DH, _, _, _) = Utils.Scale(Math.Min(vWidth * 0.25, 100), Math.Min(vHeight * 0.25, 100), image.Width, image.Height);
-                        GLayer item = new GLayer() { Id = Guid.NewGuid().ToString(), IsImg = true, Logo = fn, W = DW, H = DH, X = new Random().Next(5, 20), Y = new Random().Next(5, 20) };
+                        var (width, height, _, _, _) = Utils.Scale(Math.Min(vWidth * 0.25, 100), Math.Min(vHeight * 0.25, 100), image.Width, image.Height);
+                        GLayer item = new GLayer() { Id = Guid.NewGuid().ToString(), IsImg = true, Logo = fn, W = width, H = height, X = new Random().Next(5, 20), Y = new Random().Next(5, 20) };
                         Layers.Add(item);
 
                     }
@@ -508,16 +508,16 @@ namespace GifClient.ViewModels
                         // 100 px in the output. Example: 1920 wide at "450:-1" gives 100*1920/450
                         // ≈ 427.
                         var gw = 100;
-                        var ss = scale.Split(':');
+                        var sides = scale.Split(':');
                         // When neither side is -1 (the unscaled index 3 case), gw stays 100
                         // because the source is not resized.
-                        if (ss[0] == "-1")
+                        if (sides[0] == "-1")
                         {
-                            gw = Convert.ToInt32(gw * vHeight / Convert.ToDouble(ss[1]));
+                            gw = Convert.ToInt32(gw * vHeight / Convert.ToDouble(sides[1]));
                         }
-                        else if (ss[1] == "-1")
+                        else if (sides[1] == "-1")
                         {
-                            gw = Convert.ToInt32(gw * vWidth / Convert.ToDouble(ss[0]));
+                            gw = Convert.ToInt32(gw * vWidth / Convert.ToDouble(sides[0]));
                         }
                         FFMpegArguments videoPaletteGen = FFMpegArguments
                             .FromFileInput(VFile.Value, true,
@@ -530,40 +530,40 @@ namespace GifClient.ViewModels
                             opt => opt
                             .Seek(SelectionStart)
                             .WithDuration(SelectionEnd - SelectionStart));
-                        List<string> ovs = [];
-                        int len = 1;
+                        List<string> overlays = [];
+                        int input = 1;
                         foreach (var g in layers)
                         {
-                            string gps;
+                            string position;
                             // X = -10 and Y = -10 together mark the watermark layer. It is
                             // centered and made square at gw instead of taking its own position
                             // and size.
                             if (g.X == -10 && g.Y == -10)
                             {
-                                gps = $"(W-w)/2:(H-h)/2";
+                                position = $"(W-w)/2:(H-h)/2";
                                 g.W = gw;
                                 g.H = gw;
                             }
                             else
                             {
-                                gps = $"{Convert.ToInt32(g.X)}:{Convert.ToInt32(g.Y)}";
+                                position = $"{Convert.ToInt32(g.X)}:{Convert.ToInt32(g.Y)}";
                             }
                             // Input 0 is the video and layer n is input n. The first overlay draws
                             // on [0:v], and each later one draws on the result of the one before
                             // it, [v{n-1}].
-                            if (len == 1)
+                            if (input == 1)
                             {
-                                ovs.Add($"[{len}:v]scale={Convert.ToInt32(g.W)}:{Convert.ToInt32(g.H)}[s{len}];[0:v][s{len}]overlay={gps}[v{len}]");
+                                overlays.Add($"[{input}:v]scale={Convert.ToInt32(g.W)}:{Convert.ToInt32(g.H)}[s{input}];[0:v][s{input}]overlay={position}[v{input}]");
                             }
                             else
                             {
-                                ovs.Add($"[{len}:v]scale={Convert.ToInt32(g.W)}:{Convert.ToInt32(g.H)}[s{len}];[v{len - 1}][s{len}]overlay={gps}[v{len}]");
+                                overlays.Add($"[{input}:v]scale={Convert.ToInt32(g.W)}:{Convert.ToInt32(g.H)}[s{input}];[v{input - 1}][s{input}]overlay={position}[v{input}]");
                             }
                             // Both graphs must take the same inputs in the same order, because the
                             // filter strings refer to inputs by index.
                             videoPaletteGen = videoPaletteGen.AddFileInput(g.Logo, true);
                             gifGen = gifGen.AddFileInput(g.Logo, true);
-                            len++;
+                            input++;
                         }
                         var outfile = Path.Combine(vm.Outdir.Value, vm.FileName.Value);
                         if (!outfile.ToLower().EndsWith(".gif"))
@@ -597,7 +597,7 @@ namespace GifClient.ViewModels
                         // The overlays are chained first and the last label [v{layers.Count}] is
                         // then scaled. This label only matches because every layer adds exactly
                         // one overlay. With no layers, only the scale filter is applied.
-                        string filtercomplex = ovs.Count == 0 ? "-filter_complex scale=" + scale : $"-filter_complex {string.Join(",", ovs)},[v{layers.Count}]scale={scale}";
+                        string filtercomplex = overlays.Count == 0 ? "-filter_complex scale=" + scale : $"-filter_complex {string.Join(",", overlays)},[v{layers.Count}]scale={scale}";
 
                         var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "GifAdvanced");
                         var palette = Path.Combine(dir, "palette.png");
@@ -628,13 +628,13 @@ namespace GifClient.ViewModels
                         {
                             var col = db.GetCollection<History>("History");
 
-                            History g = new History() { Name = Path.GetFileNameWithoutExtension(outfile), Img = outfile, CreateTime = DateTime.Now, FileSize = new FileInfo(outfile).Length,Size= $"{imageInfo.Width}x{imageInfo.Height}" };
+                            History history = new History() { Name = Path.GetFileNameWithoutExtension(outfile), Img = outfile, CreateTime = DateTime.Now, FileSize = new FileInfo(outfile).Length,Size= $"{imageInfo.Width}x{imageInfo.Height}" };
 
                             // The index on CreateTime is unique, so two entries with the same
                             // timestamp would fail on insert.
                             col.EnsureIndex(x => x.CreateTime, true);
 
-                            col.Insert(g);
+                            col.Insert(history);
                         }
 
 
@@ -679,20 +679,20 @@ namespace GifClient.ViewModels
             // unset before that.
             if (Init)
             {
-                var (DW, DH, ScaleWidth, ScaleHeight, Scale) = Utils.Scale(ActualWidth.Value, ActualHeight.Value, vWidth, vHeight);
-                this.Scale =  Scale;
-                VidoeWidth.Value = DW;
-                VidoeHeight.Value = DH;
+                var (width, height, _, _, fitScale) = Utils.Scale(ActualWidth.Value, ActualHeight.Value, vWidth, vHeight);
+                Scale = fitScale;
+                VidoeWidth.Value = width;
+                VidoeHeight.Value = height;
                 
             }
         }
         void update()
         {
-            if (pos == opos || VCont == null) 
+            if (pos == drawnPos || VCont == null) 
             { 
                 return; 
             }
-            opos = pos;
+            drawnPos = pos;
             try
             {
                 // Writing to a WriteableBitmap has to happen on the UI thread that owns it.

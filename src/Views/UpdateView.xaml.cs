@@ -30,7 +30,7 @@ namespace GifClient.Views
 			}
 			_contentLoaded = true;
 			Uri resourceLocator = new Uri("/GifAdvanced;V1.0.5.1;component/views/updateview.xaml", UriKind.Relative);
-			Application.LoadComponent((object)this, resourceLocator);
+			Application.LoadComponent(this, resourceLocator);
 		}
 
 		[DebuggerNonUserCode]

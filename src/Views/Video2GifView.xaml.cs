@@ -27,7 +27,7 @@ namespace GifClient.Views
 		public Video2GifView()
 		{
 			InitializeComponent();
-			vm = (base.DataContext as Video2GifViewModel);
+			vm = DataContext as Video2GifViewModel;
 		}
 
 		private void GenerateView_SizeChanged(object sender, SizeChangedEventArgs e)
@@ -58,13 +58,13 @@ namespace GifClient.Views
 			}
 			if (e.VerticalChange != 0.0)
 			{
-				double num = (e.ExtentHeight - e.ViewportHeight) / 2.0;
-				vboxtt.Y = 0.0 - (e.VerticalOffset - num);
+				double middle = (e.ExtentHeight - e.ViewportHeight) / 2.0;
+				vboxtt.Y = -(e.VerticalOffset - middle);
 			}
 			if (e.HorizontalChange != 0.0)
 			{
-				double num2 = (e.ExtentWidth - e.ViewportWidth) / 2.0;
-				vboxtt.X = 0.0 - (e.HorizontalOffset - num2);
+				double middle = (e.ExtentWidth - e.ViewportWidth) / 2.0;
+				vboxtt.X = -(e.HorizontalOffset - middle);
 			}
 		}
 
@@ -74,10 +74,10 @@ namespace GifClient.Views
 			vboxtt.Y = 0.0;
 			vboxct.ScaleX = 1.0;
 			vboxct.ScaleY = 1.0;
-			Task.Factory.StartNew(async delegate
+			Task.Factory.StartNew(async () =>
 			{
 				await Task.Delay(100);
-				Application.Current.Dispatcher.Invoke(delegate
+				Application.Current.Dispatcher.Invoke(() =>
 				{
 					vboxtt.X = 0.0;
 					vboxtt.Y = 0.0;
@@ -111,9 +111,7 @@ namespace GifClient.Views
 
 		private void Loaded1(object sender, RoutedEventArgs e)
 		{
-			(double, double) dpi = GetDpiFromVisual(this);
-			vm.DpiX = dpi.Item1;
-			vm.DpiY = dpi.Item2;
+			(vm.DpiX, vm.DpiY) = GetDpiFromVisual(this);
 			dpix = vm.DpiX;
 			dpiy = vm.DpiY;
 		}
@@ -121,14 +119,14 @@ namespace GifClient.Views
 		public static (double, double) GetDpiFromVisual(Visual visual)
 		{
 			PresentationSource presentationSource = PresentationSource.FromVisual(visual);
-			double DpiX = 96.0;
-			double DpiY = 96.0;
+			double dpiX = 96.0;
+			double dpiY = 96.0;
 			if (presentationSource?.CompositionTarget != null)
 			{
-				DpiX = 96.0 * presentationSource.CompositionTarget.TransformToDevice.M11;
-				DpiY = 96.0 * presentationSource.CompositionTarget.TransformToDevice.M22;
+				dpiX = 96.0 * presentationSource.CompositionTarget.TransformToDevice.M11;
+				dpiY = 96.0 * presentationSource.CompositionTarget.TransformToDevice.M22;
 			}
-			return (DpiX, DpiY);
+			return (dpiX, dpiY);
 		}
 	}
 }
