@@ -10,7 +10,7 @@ namespace GifClient.Model
     public class PuzzleModel : BindableBase
     {
         /// <summary>
-        /// Cells of templates "00" to "13", as PzUtil.LayoutTypeDe lays them out.
+        /// Cells of templates "00" to "13", as PzUtil.DecodeLayout lays them out.
         /// </summary>
         private static readonly int[] CellCounts = { 2, 2, 3, 3, 3, 3, 4, 3, 3, 4, 4, 4, 6, 9 };
 

@@ -29,8 +29,8 @@ namespace GifClient.Views
 
         public CropServices.CropService CropService { get; private set; }
 
-        private string ow;
-        private string oh;
+        private string lastWidth;
+        private string lastHeight;
 
         private void RootGrid_OnMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
@@ -59,24 +59,24 @@ namespace GifClient.Views
 
         /// <summary>
         /// Keeps the on-screen crop rect the same relative to the image when the viewbox scale
-        /// changes. If the scale goes from 0.5 to 1.0, ff is 2 and a 100-wide rect becomes 200.
+        /// changes. If the scale goes from 0.5 to 1.0, factor is 2 and a 100-wide rect becomes 200.
         /// </summary>
         private void Vbox_SizeChanged(object sender, SizeChangedEventArgs e)
         {
             var rt = vbox.GetScaleFactor();
             if (rt > 0)
             {
-                // On the first call zoom is NaN, so ff is NaN. The rect is rescaled only if it is
+                // On the first call zoom is NaN, so factor is NaN. The rect is rescaled only if it is
                 // already non-empty.
-                var ff = rt / zoom;
+                var factor = rt / zoom;
                 zoom = rt;
                 var rect = rec.Rect;
                 if (!rect.IsEmpty)
                 {
-                    rect.X *= ff;
-                    rect.Y *= ff;
-                    rect.Width *= ff;
-                    rect.Height *= ff;
+                    rect.X *= factor;
+                    rect.Y *= factor;
+                    rect.Width *= factor;
+                    rect.Height *= factor;
                     CropService?.InitArea(rect);
                 }
             }
@@ -188,12 +188,12 @@ namespace GifClient.Views
             }
             // The last accepted width is tracked so that restoring it on rejection does not
             // reprocess it.
-            if (ow == tb.Text) return;
+            if (lastWidth == tb.Text) return;
             var aw = img.ActualWidth;
             var l = ViewModel.Rect.X;
             var ah = img.ActualHeight;
             var t = ViewModel.Rect.Y;
-            var rali = ((cobRatio.SelectedItem as ComboBoxItem).Tag).ToString();
+            var ratio = ((cobRatio.SelectedItem as ComboBoxItem).Tag).ToString();
             // An empty box is treated as width 1.
             double sw = 1;
             if (!string.IsNullOrWhiteSpace(tb.Text))
@@ -201,13 +201,13 @@ namespace GifClient.Views
                 sw = Convert.ToDouble(tb.Text);
             }
             var rect = rec.Rect;
-            if (rali == "0")
+            if (ratio == "0")
             {
                 // Values in image pixels are compared here with img.ActualWidth. A width that
                 // would run past the right edge is rejected and the previous text is restored.
                 if (l + sw > aw)
                 {
-                    tb.Text = ow;
+                    tb.Text = lastWidth;
                     tb.SelectionStart = tb.Text.Length;
                     return;
                 }
@@ -215,14 +215,14 @@ namespace GifClient.Views
             }
             else
             {
-                var vl = rali.Split(':');
+                var vl = ratio.Split(':');
                 var rt = Convert.ToInt32(vl[0]) / Convert.ToDouble(vl[1]);
                 // With a locked ratio, the height follows the width. Writing rh.Text triggers
                 // rh_TextChanged, which recomputes from the height.
                 var h = sw / rt;
                 if (t + h > ah)
                 {
-                    tb.Text = ow;
+                    tb.Text = lastWidth;
                     tb.SelectionStart = tb.Text.Length;
                     return;
                 }
@@ -232,7 +232,7 @@ namespace GifClient.Views
                 rect.Width = sw * zoom;
                 rect.Height = h * zoom;
             }
-            ow = tb.Text;
+            lastWidth = tb.Text;
             CropService.InitArea(rect);
         }
 
@@ -247,13 +247,13 @@ namespace GifClient.Views
                 tb.Select(tb.Text.Length, 0);
                 return;
             }
-            // The last accepted height has the same role as ow does for the width.
-            if (oh == tb.Text) return;
+            // The last accepted height has the same role as lastWidth does for the width.
+            if (lastHeight == tb.Text) return;
             var aw = img.ActualWidth;
             var l = ViewModel.Rect.X;
             var ah = img.ActualHeight;
             var t = ViewModel.Rect.Y;
-            var rali = ((cobRatio.SelectedItem as ComboBoxItem).Tag).ToString();
+            var ratio = ((cobRatio.SelectedItem as ComboBoxItem).Tag).ToString();
             var rect = rec.Rect;
 
             // 如果高度变化，但是整个区域长宽比不变，计算新的宽度来设置区域比例
@@ -262,11 +262,11 @@ namespace GifClient.Views
             {
                 sh = Convert.ToDouble(tb.Text);
             }
-            if (rali == "0")
+            if (ratio == "0")
             {
                 if (t + sh > ah)
                 {
-                    tb.Text = oh;
+                    tb.Text = lastHeight;
                     tb.SelectionStart = tb.Text.Length;
                     return;
                 }
@@ -274,12 +274,12 @@ namespace GifClient.Views
             }
             else
             {
-                var vl = rali.Split(':');
+                var vl = ratio.Split(':');
                 var rt = Convert.ToInt32(vl[0]) / Convert.ToDouble(vl[1]);
                 var w = sh * rt;
                 if (l + w > aw)
                 {
-                    tb.Text = oh;
+                    tb.Text = lastHeight;
                     tb.SelectionStart = tb.Text.Length;
                     return;
                 }
@@ -287,7 +287,7 @@ namespace GifClient.Views
                 rect.Height = sh * zoom;
                 rect.Width = w * zoom;
             }
-            oh = tb.Text;
+            lastHeight = tb.Text;
             CropService.InitArea(rect);
         }
 

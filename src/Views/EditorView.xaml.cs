@@ -69,14 +69,14 @@ namespace GifClient.Views
 
             if (e.VerticalChange != 0)
             {
-                var m2 = (e.ExtentHeight - e.ViewportHeight) / 2;
-                vboxtt.Y = -(e.VerticalOffset - m2);
+                var middle = (e.ExtentHeight - e.ViewportHeight) / 2;
+                vboxtt.Y = -(e.VerticalOffset - middle);
             }
 
             if (e.HorizontalChange != 0)
             {
-                var m2 = (e.ExtentWidth - e.ViewportWidth) / 2;
-                vboxtt.X = -(e.HorizontalOffset - m2);
+                var middle = (e.ExtentWidth - e.ViewportWidth) / 2;
+                vboxtt.X = -(e.HorizontalOffset - middle);
             }
         }
 
