@@ -63,13 +63,13 @@ namespace GifClient.Views
         /// </summary>
         private void Vbox_SizeChanged(object sender, SizeChangedEventArgs e)
         {
-            var rt = vbox.GetScaleFactor();
-            if (rt > 0)
+            var scale = vbox.GetScaleFactor();
+            if (scale > 0)
             {
                 // On the first call zoom is NaN, so factor is NaN. The rect is rescaled only if it is
                 // already non-empty.
-                var factor = rt / zoom;
-                zoom = rt;
+                var factor = scale / zoom;
+                zoom = scale;
                 var rect = rec.Rect;
                 if (!rect.IsEmpty)
                 {
